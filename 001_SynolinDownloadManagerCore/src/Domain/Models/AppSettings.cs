@@ -1,12 +1,9 @@
 /*
- * Holds the user's preferences with their starting values, plus the update manifest read from
- * JSON. Default download folders are worked out from the user profile when an instance is created.
+ * Holds the user's preferences with their starting values. Default download folders are worked
+ * out from the user profile when an instance is created.
  * ResolveSaveDirectory picks the folder for a download's category, falling back from the
- * per-category map to the general default and then to a newly computed folder. AppUpdateManifest
- * binds fixed camelCase JSON keys to its properties.
+ * per-category map to the general default and then to a newly computed folder.
  */
-using System.Text.Json.Serialization;
-
 namespace Synolin.DownloadManager.Core.Domain.Models;
 
 public sealed class AppSettings
@@ -86,47 +83,4 @@ public sealed class AppSettings
         // every call.
         return GetDefaultDownloadsFolder();
     }
-}
-
-/// <summary>
-/// Update manifest fields, each tied to an exact JSON key; absent keys leave the strings null,
-/// Version empty and the byte counts at zero.
-/// </summary>
-public sealed class AppUpdateManifest
-{
-    [JsonPropertyName("version")]
-    public string Version { get; set; } = string.Empty;
-
-    [JsonPropertyName("releasedAt")]
-    public string? ReleasedAt { get; set; }
-
-    [JsonPropertyName("changelog")]
-    public string? Changelog { get; set; }
-
-    [JsonPropertyName("notes")]
-    public string? Notes { get; set; }
-
-    [JsonPropertyName("installerUrl")]
-    public string? InstallerUrl { get; set; }
-
-    [JsonPropertyName("installerSha256")]
-    public string? InstallerSha256 { get; set; }
-
-    [JsonPropertyName("installerBytes")]
-    public long InstallerBytes { get; set; }
-
-    [JsonPropertyName("portableUrl")]
-    public string? PortableUrl { get; set; }
-
-    [JsonPropertyName("portableSha256")]
-    public string? PortableSha256 { get; set; }
-
-    [JsonPropertyName("portableBytes")]
-    public long PortableBytes { get; set; }
-
-    [JsonPropertyName("url")]
-    public string? Url { get; set; }
-
-    [JsonPropertyName("sha256")]
-    public string? Sha256 { get; set; }
 }

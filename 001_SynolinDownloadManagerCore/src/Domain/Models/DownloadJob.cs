@@ -2,8 +2,7 @@
  * Describes one download as it is stored and tracked: source and headers, file paths, byte counts,
  * checksum data, stream and extraction options, and its segments. ProgressPercent is derived from
  * the byte counts and is left out of JSON. InitializeFilePaths fills the target, temporary and
- * state paths from the save directory and file name. DownloadJobSnapshot packages a job's figures
- * at one moment together with speed and estimated time left.
+ * state paths from the save directory and file name.
  */
 using System.Text.Json.Serialization;
 
@@ -95,15 +94,3 @@ public sealed class DownloadJob
         }
     }
 }
-
-public sealed record DownloadJobSnapshot(
-    Guid JobId,
-    DownloadStatus Status,
-    long TotalBytes,
-    long DownloadedBytes,
-    double SpeedBytesPerSec,
-    TimeSpan? EstimatedRemaining,
-    bool SupportsRange,
-    IReadOnlyList<DownloadSegment> Segments,
-    string? ErrorMessage = null,
-    string? LogMessage = null);

@@ -9,6 +9,7 @@ public enum DownloadStatus
     Probing,
     Downloading,
     Merging,
+    Assembling,
     VerifyingChecksum,
     Paused,
     Completed,
@@ -21,6 +22,7 @@ public enum SegmentStatus
     Pending,
     Connecting,
     Receiving,
+    Downloading,
     Completed,
     Failed,
     Paused
@@ -60,6 +62,7 @@ public enum PostQueueAction
 
 public enum HlsOutputFormat
 {
+    Auto,
     Ts,
     Mp4,
     Mkv
