@@ -171,7 +171,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // nothing is applied for it.
         if (!IsDarkTheme)
         {
-            ThemeService.Apply(ThemeKey.Light, animate: false);
+            ThemeService.Apply(ThemeKey.Light, save: false);
             OnPropertyChanged(nameof(ThemeIconPath));
         }
 
@@ -277,7 +277,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         IsDarkTheme = !IsDarkTheme;
         Engine.Settings.IsDarkTheme = IsDarkTheme;
-        ThemeService.Apply(IsDarkTheme ? ThemeKey.Dark : ThemeKey.Light, animate: false);
+        ThemeService.Apply(IsDarkTheme ? ThemeKey.Dark : ThemeKey.Light, save: false);
         foreach (var t in Torrents) t.RefreshThemeBindings();
         await Engine.SaveStateAsync();
     }

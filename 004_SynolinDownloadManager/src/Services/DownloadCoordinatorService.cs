@@ -1,3 +1,4 @@
+using Synolin.DownloadManager;
 using Synolin.DownloadManager.Core.Domain.Models;
 using Synolin.DownloadManager.Core.Domain.Services;
 using Synolin.DownloadManager.Core.Infrastructure.Http;
@@ -167,7 +168,7 @@ public sealed class DownloadCoordinatorService : IDisposable
             try
             {
                 var (html, finalPageUrl, setCookieHeader) = await _urlProber.FetchPageHtmlAsync(url, headers, referer, cancellationToken).ConfigureAwait(false);
-                var htmlStreams = HtmlVideoPageParser.ExtractStreams(html, finalPageUrl);
+                var htmlStreams = HtmlExtractionAnalyzer.ExtractStreams(html, finalPageUrl);
                 if (htmlStreams.Count > 0)
                 {
                     foreach (var stream in htmlStreams)

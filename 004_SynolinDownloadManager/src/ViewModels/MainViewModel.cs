@@ -9,6 +9,7 @@
  * InitializeAsync must run before the timer ticks, and ShutdownAsync stops new launches before the
  * final save.
  */
+using Synolin.DownloadManager;
 using Synolin.DownloadManager.Core.Domain.Services;
 using Synolin.DownloadManager.Services;
 using Synolin.DownloadManager.Core.Domain.Models;
@@ -1043,7 +1044,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var refreshTarget = ConsumeRefreshTargetJob();
             // Only streams with video or audio that are not flagged as ads or previews refresh a
             // job. Otherwise the pending refresh stays set for a later stream.
-            if (refreshTarget is not null && (candidate.HasVideo || candidate.HasAudio) && !HtmlVideoPageParser.IsAdOrPreviewUrl(candidate.StreamUrl))
+            if (refreshTarget is not null && (candidate.HasVideo || candidate.HasAudio) && !HtmlExtractionAnalyzer.IsAdOrPreviewUrl(candidate.StreamUrl))
             {
                 // The stream-kind flags are copied onto the job before it resumes with the new
                 // link.
@@ -1075,7 +1076,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 // Picks the first captured URL that is not blank, not a blob: URL and not an ad or
                 // preview.
                 var directUrl = request.CapturedStreamUrls?
-                    .FirstOrDefault(u => !string.IsNullOrWhiteSpace(u) && !u.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && !HtmlVideoPageParser.IsAdOrPreviewUrl(u));
+                    .FirstOrDefault(u => !string.IsNullOrWhiteSpace(u) && !u.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && !HtmlExtractionAnalyzer.IsAdOrPreviewUrl(u));
 
                 var canUseDirectVideo = !string.IsNullOrWhiteSpace(directUrl);
                 // Pages on dedicated yt-dlp hosts go through yt-dlp even when a direct stream was
@@ -1100,7 +1101,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (request.AutoStart && !request.IsPlaylist)
             {
                 var directUrl = request.CapturedStreamUrls?
-                    .FirstOrDefault(u => !string.IsNullOrWhiteSpace(u) && !u.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && !HtmlVideoPageParser.IsAdOrPreviewUrl(u));
+                    .FirstOrDefault(u => !string.IsNullOrWhiteSpace(u) && !u.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) && !HtmlExtractionAnalyzer.IsAdOrPreviewUrl(u));
 
                 var canUseDirectVideo = !string.IsNullOrWhiteSpace(directUrl);
                 var useDirect = canUseDirectVideo && !IsDedicatedYtDlpHost(request.PageUrl);

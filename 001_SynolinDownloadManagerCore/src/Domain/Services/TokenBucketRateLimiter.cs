@@ -100,15 +100,16 @@ public sealed class TokenBucketRateLimiter
                 var capacity = Math.Max(4096, _bytesPerSecond * 0.25);
                 _availableTokens = Math.Min(capacity, _availableTokens + elapsed * _bytesPerSecond);
 
-                // Tokens are taken only when the whole request fits, so a request larger than the
-                // capacity waits until the bucket reaches it.
-                if (_availableTokens >= bytesRequested)
+                // Tokens are taken once the request fits; a request larger than the capacity waits
+                // for a full bucket and leaves the rest as debt.
+                var needed = Math.Min(bytesRequested, capacity);
+                if (_availableTokens >= needed)
                 {
                     _availableTokens -= bytesRequested;
                     break;
                 }
 
-                var missing = bytesRequested - _availableTokens;
+                var missing = needed - _availableTokens;
                 // The wait is the time to earn the missing tokens, kept between 1 and 250 ms so
                 // that a changed limit or cancellation is seen quickly.
                 delayMs = Math.Clamp((int)Math.Ceiling(missing / _bytesPerSecond * 1000), 1, 250);
