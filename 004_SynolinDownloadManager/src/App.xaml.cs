@@ -4,6 +4,7 @@
  * hidden tray start, post-update or extension-setup mode, and a magnet link or existing torrent
  * file for a quick download. The mutex is held until OnExit releases it.
  */
+using System.IO;
 using System.Windows;
 using Synolin.DownloadManager.Views;
 using Synolin.UI.Services;

@@ -88,7 +88,7 @@ public static class TorrentFormatHelper
         {
             TorrentItemStatus.Queued => "Đang chờ",
             TorrentItemStatus.FetchingMetadata => "Đang lấy thông tin",
-            TorrentItemStatus.Checking => "Đang kiểm tra dữ liệu",
+            TorrentItemStatus.Hashing => "Đang kiểm tra dữ liệu",
             TorrentItemStatus.Downloading => "Đang tải xuống",
             TorrentItemStatus.Seeding => "Đang chia sẻ",
             TorrentItemStatus.Paused => "Tạm dừng",
@@ -107,7 +107,7 @@ public static class TorrentFormatHelper
             TorrentCategory.Video => "Phim / Video",
             TorrentCategory.Software => "Phần mềm / ISO",
             TorrentCategory.Music => "Nhạc",
-            TorrentCategory.Document => "Tài liệu",
+            TorrentCategory.Documents => "Tài liệu",
             TorrentCategory.Other => "Khác",
             _ => "Tất cả",
         };

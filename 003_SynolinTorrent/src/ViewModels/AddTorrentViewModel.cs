@@ -68,9 +68,9 @@ public partial class AddTorrentViewModel : ObservableObject
         _saveDirectory = engine.Settings.DefaultSaveDirectory;
         _stopAtRatio = engine.Settings.DefaultStopRatio;
 
-        FileTree = new TorrentFileTreeViewModel(onSelectionChanged: UpdateSelectedSizeSummary);
+        FileTree = new TorrentFileTreeViewModel(onSelectionSummaryChanged: UpdateSelectedSizeSummary);
 
-        foreach (var category in Enum.GetValues<TorrentCategory>().Where(c => c != TorrentCategory.Unknown))
+        foreach (var category in Enum.GetValues<TorrentCategory>().Where(c => c != TorrentCategory.All))
         {
             Categories.Add(new CategoryOption(category, TorrentFormatHelper.FormatCategory(category)));
         }

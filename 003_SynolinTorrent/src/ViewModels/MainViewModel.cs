@@ -109,10 +109,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// These counters use the same status groups as FilterPredicate, so each badge matches its
     /// filtered list. Seeding counts under both Seeding and Completed.
     /// </summary>
-    public int DownloadingCount => Torrents.Count(t => t.Status is TorrentItemStatus.Downloading or TorrentItemStatus.Starting or TorrentItemStatus.Checking);
+    public int DownloadingCount => Torrents.Count(t => t.Status is TorrentItemStatus.Downloading or TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Hashing);
     public int SeedingCount => Torrents.Count(t => t.Status is TorrentItemStatus.Seeding);
     public int CompletedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Seeding or TorrentItemStatus.Completed);
-    public int PausedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopping);
+    public int PausedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopped);
     public int ErrorCount => Torrents.Count(t => t.Status is TorrentItemStatus.Error);
 
     public MainViewModel(
@@ -574,10 +574,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (obj is not TorrentItemViewModel item) return false;
         var matchesStatus = SelectedStatusFilter switch
         {
-            "Downloading" => item.Status is TorrentItemStatus.Downloading or TorrentItemStatus.Starting or TorrentItemStatus.Checking,
+            "Downloading" => item.Status is TorrentItemStatus.Downloading or TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Hashing,
             "Seeding" => item.Status is TorrentItemStatus.Seeding,
             "Completed" => item.Status is TorrentItemStatus.Seeding or TorrentItemStatus.Completed,
-            "Paused" => item.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopping,
+            "Paused" => item.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopped,
             "Error" => item.Status is TorrentItemStatus.Error,
             _ => true
         };

@@ -27,10 +27,10 @@ public partial class TorrentItemViewModel : ObservableObject
             _setFilePrioritiesBatch(Id, updates);
         }, null, 10, false);
         DownloadProgressTree = new TorrentFileTreeViewModel(
-            onPriorityChanged: null,
-            cleanupSaveDirectoryOnDelete: null,
-            templateNameOrder: 60,
-            downloadProgressView: true);
+            onBatchPriorityChanged: null,
+            onSelectionSummaryChanged: null,
+            autoExpandMaxLeaves: 60,
+            expandRootFolders: true);
         _name = record.Name;
         _infoHash = record.InfoHash;
         _totalBytes = record.TotalBytes;

@@ -1,6 +1,7 @@
 using Synolin.DownloadManager;
 using Synolin.DownloadManager.Core.Domain.Models;
 using Synolin.DownloadManager.Core.Domain.Services;
+using Synolin.DownloadManager.Core.Infrastructure.Downloading;
 using Synolin.DownloadManager.Core.Infrastructure.Http;
 using Synolin.DownloadManager.Core.Infrastructure.Ipc;
 using Synolin.DownloadManager.Core.Infrastructure.Media;
@@ -266,13 +267,19 @@ public sealed class DownloadCoordinatorService : IDisposable
                host.Contains("bandcamp.com");
     }
 
-    public DownloadJob CreateJobFromMediaCandidate(MediaStreamCandidate candidate, string saveDirectory) =>
-        DownloadJobFactory.CreateFromMediaCandidate(candidate, saveDirectory, Settings.DefaultConnectionsPerFile, LocalFileStorageService.AllocateUniqueFilePath);
+    public DownloadJob CreateJobFromMediaCandidate(MediaStreamCandidate candidate, string saveDirectory, IEnumerable<DownloadJob>? existingJobs = null) =>
+        DownloadJobFactory.CreateFromMediaCandidate(candidate, saveDirectory, Settings.DefaultConnectionsPerFile, UniquePathAllocator(existingJobs));
 
-    public DownloadJob CreateJobFromBrowserRequest(BrowserDownloadRequest request) =>
-        DownloadJobFactory.CreateFromExternalRequest(request.Url, request.FileName, request.Referer, request.Cookies, request.UserAgent, request.FileSize, request.MimeType, Settings, LocalFileStorageService.AllocateUniqueFilePath);
+    public DownloadJob CreateJobFromBrowserRequest(BrowserDownloadRequest request, IEnumerable<DownloadJob>? existingJobs = null) =>
+        DownloadJobFactory.CreateFromExternalRequest(request.Url, request.FileName, request.Referer, request.Cookies, request.UserAgent, request.FileSize, request.MimeType, Settings, UniquePathAllocator(existingJobs));
 
-    public DownloadJob CreateDirectYtDlpJob(BrowserPageVideoRequest request)
+    // Paths of jobs in the list count as taken too, so two queued jobs never share a target file.
+    private static Func<string, string, string> UniquePathAllocator(IEnumerable<DownloadJob>? existingJobs) =>
+        existingJobs is null
+            ? LocalFileStorageService.AllocateUniqueFilePath
+            : (directory, fileName) => LocalFileStorageService.AllocateUniqueFilePath(directory, fileName, existingJobs.Select(j => j.TargetFilePath));
+
+    public DownloadJob CreateDirectYtDlpJob(BrowserPageVideoRequest request, IEnumerable<DownloadJob>? existingJobs = null)
     {
         // A leading dot is stripped, and m4a or mp3 marks the job audio-only, which decides the
         // Music or Video save folder.
@@ -313,7 +320,7 @@ public sealed class DownloadCoordinatorService : IDisposable
         }
 
         var saveDirectory = Settings.ResolveSaveDirectory(isAudioOnly ? DownloadCategory.Music : DownloadCategory.Video);
-        return DownloadJobFactory.CreateFromMediaCandidate(candidate, saveDirectory, Settings.DefaultConnectionsPerFile, LocalFileStorageService.AllocateUniqueFilePath);
+        return DownloadJobFactory.CreateFromMediaCandidate(candidate, saveDirectory, Settings.DefaultConnectionsPerFile, UniquePathAllocator(existingJobs));
     }
 
     public string AllocateUniquePath(string directory, string fileName) =>
@@ -339,7 +346,7 @@ public sealed class DownloadCoordinatorService : IDisposable
 
     public bool ShouldRunQueuePostAction(string queueId, IEnumerable<DownloadJob> jobs, out PostQueueAction action)
     {
-        action = PostQueueAction.DoNothing;
+        action = PostQueueAction.None;
         var queue = Queues.FirstOrDefault(q => q.Id == queueId);
         // Only a running queue can fire its post action, and it fires once: the queue is marked
         // stopped before the action is returned.
@@ -357,7 +364,7 @@ public sealed class DownloadCoordinatorService : IDisposable
         action = queue.PostAction;
         // True only when there is an action to run; the queue is stopped either way once it has no
         // active or queued jobs.
-        return action != PostQueueAction.DoNothing;
+        return action != PostQueueAction.None;
     }
 
     public (bool Triggered, string? Message) EvaluateSchedules(IEnumerable<DownloadJob> jobs, DateTime localNow)
@@ -877,7 +884,7 @@ public sealed class DownloadCoordinatorService : IDisposable
             case PostDownloadAction.OpenFolder:
                 OpenContainingFolder(job);
                 break;
-            case PostDownloadAction.Shutdown:
+            case PostDownloadAction.ShutdownPc:
                 ScheduleSystemShutdown();
                 break;
         }

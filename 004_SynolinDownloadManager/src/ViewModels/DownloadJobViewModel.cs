@@ -97,9 +97,8 @@ public partial class DownloadJobViewModel : ObservableObject
     {
         DownloadCategory.Video => "M17 10.5V7c0-.55-.45-1-1-1H4c-.55 0-1 .45-1 1v10c0 .55.45 1 1 1h12c.55 0 1-.45 1-1v-3.5l4 4v-11l-4 4z",
         DownloadCategory.Music => "M12 3v10.55c-.59-.34-1.27-.55-2-.55-2.21 0-4 1.79-4 4s1.79 4 4 4 4-1.79 4-4V7h4V3h-6z",
-        DownloadCategory.Document => "M20 6h-8l-2-2H4c-1.1 0-2 .9-2 2v12c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V8c0-1.1-.9-2-2-2zm-6 10h-2v-2h2v2zm0-4h-2v-2h2v2z",
-        DownloadCategory.Image => "M20 18c1.1 0 2-.9 2-2V6c0-1.1-.9-2-2-2H4c-1.1 0-2 .9-2 2v10c0 1.1.9 2 2 2H0v2h24v-2h-4zM4 6h16v10H4V6z",
-        DownloadCategory.Archive => "M14 2H6c-1.1 0-2 .9-2 2v16c0 1.1.9 2 2 2h12c1.1 0 2-.9 2-2V8l-6-6zm2 16H8v-2h8v2zm0-4H8v-2h8v2zm-3-5V3.5L18.5 9H13z",
+        DownloadCategory.Documents => "M20 6h-8l-2-2H4c-1.1 0-2 .9-2 2v12c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V8c0-1.1-.9-2-2-2zm-6 10h-2v-2h2v2zm0-4h-2v-2h2v2z",
+        DownloadCategory.Compressed => "M14 2H6c-1.1 0-2 .9-2 2v16c0 1.1.9 2 2 2h12c1.1 0 2-.9 2-2V8l-6-6zm2 16H8v-2h8v2zm0-4H8v-2h8v2zm-3-5V3.5L18.5 9H13z",
         _ => "M14 2H6c-1.1 0-2 .9-2 2v16c0 1.1.9 2 2 2h12c1.1 0 2-.9 2-2V8l-6-6z"
     };
 
@@ -191,9 +190,9 @@ public partial class DownloadJobViewModel : ObservableObject
     public string CreatedAtText => Model.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
 
     /// <summary>
-    /// Verifying segments count as active connections along with downloading ones.
+    /// Receiving (HLS) segments count as active connections along with downloading ones.
     /// </summary>
-    public int ActiveConnectionsCount => Segments.Count(s => s.Status is SegmentStatus.Downloading or SegmentStatus.Verifying);
+    public int ActiveConnectionsCount => Segments.Count(s => s.Status is SegmentStatus.Downloading or SegmentStatus.Receiving);
     /// <summary>
     /// While downloading the text is active over the maximum, for example 3/8; in any other status
     /// it is just the number of segments.
@@ -346,7 +345,7 @@ public partial class DownloadJobViewModel : ObservableObject
         => Model.Status is DownloadStatus.Queued or DownloadStatus.Paused or DownloadStatus.Failed or DownloadStatus.Canceled;
 
     public bool CanPause
-        => Model.Status is DownloadStatus.Downloading or DownloadStatus.Verifying;
+        => Model.Status is DownloadStatus.Downloading or DownloadStatus.VerifyingChecksum;
 
     /// <summary>
     /// _targetFileExists is called on each read, so this reflects the file being moved or deleted
@@ -412,7 +411,7 @@ public partial class DownloadJobViewModel : ObservableObject
     private void ConvertToMp4() => _convertAction?.Invoke(this, MediaContainerFormat.Mp4);
 
     [RelayCommand]
-    private void ConvertToMkv() => _convertAction?.Invoke(this, MediaContainerFormat.Matroska);
+    private void ConvertToMkv() => _convertAction?.Invoke(this, MediaContainerFormat.Mkv);
 
     [RelayCommand]
     private void RefreshLink() => _refreshLinkAction?.Invoke(this);

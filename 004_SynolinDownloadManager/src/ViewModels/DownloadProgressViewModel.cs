@@ -102,8 +102,8 @@ public partial class DownloadProgressViewModel : ObservableObject, IDisposable
         Job.Model.PostAction = value switch
         {
             1 => PostDownloadAction.OpenFile,
-            2 => PostDownloadAction.AutoUnzip,
-            3 => PostDownloadAction.Shutdown,
+            2 => PostDownloadAction.OpenFolder,
+            3 => PostDownloadAction.ShutdownPc,
             _ => PostDownloadAction.None
         };
     }

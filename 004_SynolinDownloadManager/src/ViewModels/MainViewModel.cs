@@ -17,6 +17,7 @@ using Synolin.DownloadManager.Core.Infrastructure.Ipc;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Synolin.UI.Services;
+using System.IO;
 using System.Reflection;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -157,7 +158,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// RefreshSummaryCounters must be called after any status, category or list change. The active
     /// status set here matches the Downloading filter in FilterPredicate.
     /// </summary>
-    public int DownloadingCount => Jobs.Count(j => j.Status is DownloadStatus.Queued or DownloadStatus.Checking or DownloadStatus.Downloading or DownloadStatus.Waiting or DownloadStatus.Stopping);
+    public int DownloadingCount => Jobs.Count(j => j.Status is DownloadStatus.Queued or DownloadStatus.Probing or DownloadStatus.Downloading or DownloadStatus.Merging or DownloadStatus.Assembling);
     /// <summary>
     /// Any status other than Completed counts here, including Paused, Failed and Cancelled.
     /// </summary>
@@ -804,7 +805,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     // scheduled through the coordinator.
                     if (Coordinator.ShouldRunQueuePostAction(finishedJob.QueueId, Jobs.Select(j => j.Model), out var postAction))
                     {
-                        if (postAction == PostQueueAction.ExitApplication)
+                        if (postAction == PostQueueAction.ExitApp)
                         {
                             RequestExitApplication?.Invoke();
                         }
@@ -887,7 +888,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
 
         var target = Jobs.FirstOrDefault(j => j.Id == targetId);
-        if (target is not null && target.Status is DownloadStatus.Paused or DownloadStatus.Failed or DownloadStatus.Cancelled)
+        if (target is not null && target.Status is DownloadStatus.Paused or DownloadStatus.Failed or DownloadStatus.Canceled)
         {
             return target;
         }
@@ -1027,7 +1028,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var ext = !string.IsNullOrWhiteSpace(cleanName) ? Path.GetExtension(cleanName) : null;
 
         return Jobs.FirstOrDefault(vm =>
-            vm.Status is DownloadStatus.Paused or DownloadStatus.Failed or DownloadStatus.Cancelled &&
+            vm.Status is DownloadStatus.Paused or DownloadStatus.Failed or DownloadStatus.Canceled &&
             vm.DownloadedBytes > 0 &&
             ((!string.IsNullOrWhiteSpace(cleanName) && string.Equals(vm.FileName, cleanName, StringComparison.OrdinalIgnoreCase)) ||
              (fileSize > 0 && vm.TotalBytes == fileSize && (string.IsNullOrWhiteSpace(ext) || string.Equals(Path.GetExtension(vm.FileName), ext, StringComparison.OrdinalIgnoreCase)))));
@@ -1226,7 +1227,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Unknown filter keys fall through to the All case.
         var matchesFilter = SelectedFilterKey switch
         {
-            "Downloading" => vm.Status is DownloadStatus.Queued or DownloadStatus.Checking or DownloadStatus.Downloading or DownloadStatus.Waiting or DownloadStatus.Stopping,
+            "Downloading" => vm.Status is DownloadStatus.Queued or DownloadStatus.Probing or DownloadStatus.Downloading or DownloadStatus.Merging or DownloadStatus.Assembling,
             "Unfinished" => vm.Status != DownloadStatus.Completed,
             "Completed" => vm.Status == DownloadStatus.Completed,
             "Compressed" => vm.Category == DownloadCategory.Compressed,

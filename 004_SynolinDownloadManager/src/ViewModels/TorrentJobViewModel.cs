@@ -147,7 +147,7 @@ public partial class TorrentJobViewModel : ObservableObject
         {
             TorrentItemStatus.Queued => "Đang chờ",
             TorrentItemStatus.FetchingMetadata => "Lấy metadata",
-            TorrentItemStatus.CheckingHash => "Kiểm tra hash",
+            TorrentItemStatus.Hashing => "Kiểm tra hash",
             TorrentItemStatus.Downloading => "Đang tải",
             TorrentItemStatus.Seeding => "Đang Seed",
             TorrentItemStatus.Paused => "Tạm dừng",
@@ -164,7 +164,7 @@ public partial class TorrentJobViewModel : ObservableObject
     public bool CanStart => Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopped or TorrentItemStatus.Error;
 
     public bool CanPause =>
-        Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.CheckingHash
+        Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Hashing
             or TorrentItemStatus.Downloading or TorrentItemStatus.Seeding or TorrentItemStatus.Queued;
 
     // ==================== Details (chỉ cập nhật khi snapshot có detail) ====================

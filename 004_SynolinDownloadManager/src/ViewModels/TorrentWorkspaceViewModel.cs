@@ -118,7 +118,7 @@ public partial class TorrentWorkspaceViewModel : ObservableObject, IDisposable
     /// Uses the same status set as the "Downloading" filter branch, so the badge number matches the
     /// filtered list.
     /// </summary>
-    public int DownloadingCount => Torrents.Count(t => t.Status is TorrentItemStatus.Metadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Checking);
+    public int DownloadingCount => Torrents.Count(t => t.Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Hashing);
     public int SeedingCount => Torrents.Count(t => t.Status == TorrentItemStatus.Seeding);
     public int PausedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.ForcedPaused or TorrentItemStatus.Stopped);
     /// <summary>
@@ -161,8 +161,8 @@ public partial class TorrentWorkspaceViewModel : ObservableObject, IDisposable
         // OnFileTreeBatchPriorityChanged. No checked-items callback is used.
         SelectedFileTree = new TorrentFileTreeViewModel(
             OnFileTreeBatchPriorityChanged,
-            onCheckedItemsChanged: null,
-            maxVisibleRows: 10);
+            onSelectionSummaryChanged: null,
+            autoExpandMaxLeaves: 10);
 
         FilteredTorrents = CollectionViewSource.GetDefaultView(Torrents);
         FilteredTorrents.Filter = FilterPredicate;
@@ -596,7 +596,7 @@ public partial class TorrentWorkspaceViewModel : ObservableObject, IDisposable
         // with Seeding and with 100% progress.
         bool statusOk = SelectedFilterKey switch
         {
-            "Downloading" => t.Status is TorrentItemStatus.Metadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Checking,
+            "Downloading" => t.Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Hashing,
             "Seeding"     => t.Status == TorrentItemStatus.Seeding,
             "Paused"      => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.ForcedPaused or TorrentItemStatus.Stopped,
             "Completed"   => t.Status is TorrentItemStatus.Seeding or TorrentItemStatus.Completed || t.ProgressPercent >= 100,

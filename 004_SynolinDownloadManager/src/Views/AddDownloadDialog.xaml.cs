@@ -16,6 +16,9 @@ public partial class AddDownloadDialog : Window
 
     public bool StartImmediately { get; private set; }
 
+    /// <summary>
+    /// Raised with the built jobs and whether they should start now, just before the dialog closes.
+    /// </summary>
     public event Action<IReadOnlyList<DownloadJob>, bool>? JobsConfirmed;
 
     public AddDownloadDialog(AddDownloadViewModel viewModel)

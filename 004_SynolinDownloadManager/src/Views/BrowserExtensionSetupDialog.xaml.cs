@@ -12,6 +12,8 @@ using Synolin.DownloadManager.Services;
 
 namespace Synolin.DownloadManager.Views;
 
+/// <summary>
+/// Hướng dẫn cài extension và kiểm tra kết nối (ping) từ tiện ích trình duyệt.</summary>
 public partial class BrowserExtensionSetupDialog : Window
 {
     private readonly BrowserIntegrationServer _server;

@@ -11,6 +11,9 @@ namespace Synolin.DownloadManager.Views;
 
 public partial class MediaConverterDialog : Window
 {
+    /// <summary>
+    /// When set, conversion starts once the window loads, if the view model allows it.
+    /// </summary>
     private readonly bool _autoStart;
 
     public MediaConverterViewModel ViewModel { get; }

@@ -1,0 +1,9 @@
+namespace Synolin.DownloadManager;
+
+public enum UpdateNotificationMode
+{
+    UpdateAvailable,
+    UpdateCompleted,
+    UpToDate,
+    Error
+}
