@@ -5,6 +5,9 @@ using System.Text.Json;
 using System.Windows;
 using Synolin.Torrent.Core.Domain.Services;
 using Synolin.Torrent.Core.Domain.Models;
+using Synolin.Torrent.Core.Infrastructure.Engine;
+using Synolin.Torrent.Core.Infrastructure.Ipc;
+using Synolin.Torrent.Core.Infrastructure.Persistence;
 
 namespace Synolin.Torrent;
 
@@ -63,7 +66,10 @@ public partial class App : Application
         }
 
         ThemeService.Apply(ThemeKey.AbyssTechDark);
-        var mainWindow = new Views.MainWindow(startInBackground, startedAfterUpdate, initialInput);
+        // The repository's default location holds the torrent list and settings between runs.
+        var engine = new MonoTorrentEngineService(new TorrentStateRepository(null));
+        var mainWindow = new Views.MainWindow(engine, new TorrentFileCreatorService(), new TorrentLocalIpcServer(),
+            startInBackground, startedAfterUpdate, initialInput);
         MainWindow = mainWindow;
         if (!startInBackground)
         {

@@ -30,24 +30,21 @@ public partial class MainWindow : Window
     /// </summary>
     private bool _exitRequested;
 
-    public MainWindow(bool startInBackground = false, bool startedAfterUpdate = false, string? initialInput = null)
+    public MainWindow(MonoTorrentEngineService engine, TorrentFileCreatorService creator, TorrentLocalIpcServer ipcServer,
+        bool startInBackground = false, bool startedAfterUpdate = false, string? initialInput = null)
     {
         InitializeComponent();
         MaximizedWindowInset.Attach(this, RootGrid);
         _initialInput = initialInput;
         _startedAfterUpdate = startedAfterUpdate;
-        _viewModel = new MainViewModel(
-            new MonoTorrentEngineService((TorrentStateRepository?)null),
-            new TorrentFileCreatorService(),
-            new TorrentLocalIpcServer(),
-            _dialogs);
+        _viewModel = new MainViewModel(engine, creator, ipcServer, _dialogs);
 
         DataContext = _viewModel;
         _viewModel.RequestOpenAddTorrentDialog += OpenAddTorrentDialog;
         _viewModel.RequestOpenCreateTorrentDialog += OpenCreateTorrentDialog;
         _viewModel.RequestOpenSettingsDialog += OpenSettingsDialog;
         _viewModel.RequestShowMainWindow += RestoreAndActivate;
-        _viewModel.RequestCheckUpdate += () => _updateOrchestrator.CheckForUpdatesAsync(this, _viewModel, silent: true);
+        _viewModel.RequestCheckUpdate += () => _updateOrchestrator.CheckForUpdatesAsync(this, _viewModel, isManualCheck: true);
         _viewModel.RequestExitApplication += ExitApplication;
         _viewModel.NotifyTrayRequested += (title, message) => _tray.ShowBalloon(title, message);
         // Tray and clipboard events may arrive outside the UI dispatcher flow, so every handler is
@@ -82,7 +79,7 @@ public partial class MainWindow : Window
             {
                 // This call is not awaited, so the startup check runs without holding up the
                 // Loaded handler.
-                _updateOrchestrator.CheckForUpdatesAsync(this, _viewModel, silent: false);
+                _updateOrchestrator.CheckForUpdatesAsync(this, _viewModel, isManualCheck: false);
             }
         };
 

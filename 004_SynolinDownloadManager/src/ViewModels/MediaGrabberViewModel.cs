@@ -59,8 +59,10 @@ public partial class MediaGrabberViewModel : ObservableObject
         {
             // The page's session goes along with the analysis, as the browser sent it.
             _pageOrPlaylistUrl = initialRequest.PageUrl;
-            _headers["Cookie"] = initialRequest.Cookies;
-            _headers["User-Agent"] = initialRequest.UserAgent;
+            if (!string.IsNullOrWhiteSpace(initialRequest.Cookies))
+                _headers["Cookie"] = initialRequest.Cookies;
+            if (!string.IsNullOrWhiteSpace(initialRequest.UserAgent))
+                _headers["User-Agent"] = initialRequest.UserAgent;
         }
         else
         {

@@ -8,9 +8,9 @@ namespace Synolin.Torrent.Core.Domain.Models;
 public enum ScheduleDayScope
 {
     /// <summary>
-    /// Everyday places no day-of-week limit on the slot; the other two narrow it.
+    /// EveryDay places no day-of-week limit on the slot; the other two narrow it.
     /// </summary>
-    Everyday,
-    Weekdays,
-    Weekends
+    EveryDay,
+    WeekdaysMonFri,
+    WeekendsSatSun
 }
