@@ -33,6 +33,11 @@ public partial class CreateTorrentViewModel : ObservableObject
     [ObservableProperty] private string _statusText = "Chọn tệp hoặc thư mục để đóng gói thành tệp .torrent";
     [ObservableProperty] private string _errorMessage = string.Empty;
 
+    /// <summary>
+    /// The torrent added to the engine for seeding, for the opener to list; null when none was.
+    /// </summary>
+    public TorrentRecord? AddedTorrent { get; private set; }
+
     public bool CanCreate => !IsCreating && !string.IsNullOrWhiteSpace(SourcePath);
 
     public IReadOnlyList<PieceSizeOption> PieceSizeOptions { get; } =
@@ -121,7 +126,7 @@ public partial class CreateTorrentViewModel : ObservableObject
                 var saveRoot = Path.GetDirectoryName(SourcePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
                                ?? _engine.Settings.DefaultSaveDirectory;
                 var category = MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), sourceName);
-                await _engine.AddTorrentAsync(resultPath, saveRoot, category, isSequential: false, startImmediately: true);
+                AddedTorrent = await _engine.AddTorrentAsync(resultPath, saveRoot, category, isSequential: false, startImmediately: true);
             }
 
             StatusText = "Đã tạo xong: " + Path.GetFileName(resultPath);
