@@ -1,6 +1,9 @@
 using Synolin.DownloadManager;
 using Synolin.DownloadManager.Core.Domain.Models;
 using Synolin.DownloadManager.Core.Domain.Services;
+using Synolin.DownloadManager.Core.Infrastructure.Http;
+using Synolin.DownloadManager.Core.Infrastructure.Media;
+using Xunit;
 
 namespace Synolin.DownloadManager.Core.Tests;
 
@@ -126,13 +129,43 @@ public class DomainServiceTests
         Assert.False(YtDlpRetryPolicy.IsRetryableYtDlpError("HTTP Error 404"));
     }
 
+    [Theory]
+    [InlineData("https://www.youtube.com/playlist?list=PL1", true)]
+    [InlineData("https://artist.example/album/first", true)]
+    [InlineData("https://www.youtube.com/watch?v=1", false)]
+    public void YtDlp_RecognisesPlaylistAndAlbumUrls(string url, bool expected) =>
+        Assert.Equal(expected, YtDlpIntegrationService.IsLikelyPlaylistOrAlbumUrl(url));
+
+    [Fact]
+    public void HlsParser_ReadsByteRangesInitMapAndKeys()
+    {
+        var result = HlsPlaylistParser.Parse("""
+            #EXTM3U
+            #EXT-X-MEDIA-SEQUENCE:3
+            #EXT-X-MAP:URI="init.mp4"
+            #EXT-X-KEY:METHOD=AES-128,URI="/k",IV=0x01
+            #EXTINF:4.0,
+            #EXT-X-BYTERANGE:100@0
+            main.mp4
+            #EXT-X-KEY:METHOD=NONE
+            #EXTINF:4.0,
+            #EXT-X-BYTERANGE:50
+            main.mp4
+            #EXT-X-ENDLIST
+            """, new Uri("https://h.example/v/x.m3u8"));
+        Assert.Equal((false, true, 3L), (result.IsMasterPlaylist, result.IsEndList, result.Segments[0].Sequence));
+        Assert.Equal(new long?[] { 0, 100 }, result.Segments.Select(s => s.ByteRangeOffset));
+        Assert.Equal(("https://h.example/k", "https://h.example/v/init.mp4"), (result.Segments[0].KeyUri!.ToString(), result.Segments[1].MapInitUri!.ToString()));
+        Assert.Null(result.Segments[1].KeyMethod);
+    }
+
     [Fact]
     public void DuplicateDetector_MatchesActiveOrRecentButNotCanceled()
     {
         var now = DateTime.UtcNow;
         var active = new DownloadJob { Url = "https://www.youtube.com/watch?v=abc", Status = DownloadStatus.Downloading, CreatedAtUtc = now.AddHours(-1) };
         Assert.Same(active, DuplicateDownloadDetector.FindActiveOrRecentDuplicate([active], "https://youtu.be/abc", null, null, now));
-        var done = new DownloadJob { Url = "https://f.example/a.zip", Status = DownloadStatus.Completed, CreatedAtUtc = now.AddSeconds(-5) };
+        var done = new DownloadJob { Url = "https://f.example/a.zip", FileName = "a.zip", Status = DownloadStatus.Completed, CreatedAtUtc = now.AddSeconds(-5) };
         Assert.Same(done, DuplicateDownloadDetector.FindActiveOrRecentDuplicate([done], done.Url, ".zip", null, now));
         Assert.Null(DuplicateDownloadDetector.FindActiveOrRecentDuplicate([done], done.Url, ".zip", null, now.AddSeconds(4)));
         done.Status = DownloadStatus.Canceled;
@@ -149,6 +182,8 @@ public class DomainServiceTests
         Assert.Null(hls.PageReferer);
         var audio = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "Song", StreamUrl = "https://a.example/s", Extension = "webm", HasVideo = false }, dir, 0, Alloc);
         Assert.Equal(("Song.webm", DownloadCategory.Music, 1), (audio.FileName, audio.Category, audio.MaxConnections));
+        var video = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "v", StreamUrl = "https://youtu.be/abc" }, dir, 4, Alloc);
+        Assert.Equal("https://i.ytimg.com/vi/abc/hqdefault.jpg", video.ThumbnailUrl);
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public sealed class MediaAndIpcTests : IDisposable
         Assert.Equal(Path.Combine(_dir, "clip.mp4"), result.OutputPath);
         Assert.True(result.OutputBytes > 0 && File.Exists(result.OutputPath));
         Assert.False(File.Exists(input));
-        Assert.Contains(reports, r => r.Percent is > 0 and < 100);
+        Assert.Contains(reports, r => r.ProcessedDuration > TimeSpan.Zero && r.TotalDuration > TimeSpan.Zero);
     }
 
     [Fact]

@@ -118,10 +118,10 @@ public static class TorrentFormatHelper
         // Normal and any unlisted priority fall through to "Bình thường".
         return priority switch
         {
-            TorrentFilePriority.Skip => "Bỏ qua",
+            TorrentFilePriority.DoNotDownload => "Bỏ qua",
             TorrentFilePriority.Low => "Thấp",
             TorrentFilePriority.High => "Cao",
-            TorrentFilePriority.VeryHigh => "Tối đa",
+            TorrentFilePriority.Highest => "Tối đa",
             _ => "Bình thường",
         };
     }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -288,7 +289,7 @@ public partial class AddTorrentViewModel : ObservableObject
                 IsSequential,
                 StartImmediately,
                 priorities,
-                maxUploadRatio: StopAtRatio > 0 ? StopAtRatio : null);
+                stopAtRatio: StopAtRatio > 0 ? StopAtRatio : null);
         }
         catch (Exception ex)
         {

@@ -138,7 +138,7 @@ public partial class CreateTorrentViewModel : ObservableObject
                     ? Path.GetDirectoryName(SourcePath) ?? _engine.Settings.DefaultSaveDirectory
                     : Path.GetDirectoryName(SourcePath.TrimEnd(Path.DirectorySeparatorChar)) ?? _engine.Settings.DefaultSaveDirectory;
                 
-                await _engine.AddTorrentAsync(resultPath, saveRoot, Core.Domain.Services.MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), Path.GetFileName(SourcePath)));
+                await _engine.AddTorrentAsync(resultPath, saveRoot, Core.Domain.Services.MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), Path.GetFileName(SourcePath)), isSequential: false, startImmediately: true);
             }
 
             StatusText = "Đã tạo xong: " + Path.GetFileName(resultPath);

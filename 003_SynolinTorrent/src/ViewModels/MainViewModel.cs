@@ -260,7 +260,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 var preview = await Engine.InspectInputAsync(path);
                 var category = MagnetAndTorrentInputParser.InferCategoryFromFiles(preview.Files.Select(f => f.RelativePath), preview.Name);
-                var record = await Engine.AddTorrentAsync(path, Engine.Settings.DefaultSaveDirectory, category, false);
+                var record = await Engine.AddTorrentAsync(path, Engine.Settings.DefaultSaveDirectory, category, false, startImmediately: true);
                 OnTorrentAdded(record);
                 added++;
             }

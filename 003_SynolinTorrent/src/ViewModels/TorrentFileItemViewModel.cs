@@ -73,7 +73,7 @@ namespace Synolin.Torrent.ViewModels
             _priority = entry.Priority;
             // A file is checked exactly when its priority is not Skip; the setters and handlers
             // below keep that rule.
-            _isChecked = entry.Priority != TorrentFilePriority.Skip;
+            _isChecked = entry.Priority != TorrentFilePriority.DoNotDownload;
             _onPriorityChanged = onPriorityChanged;
         }
 
@@ -117,11 +117,11 @@ namespace Synolin.Torrent.ViewModels
         /// </summary>
         public IReadOnlyList<PriorityChoice> PriorityOptions { get; } =
         [
-            new PriorityChoice(TorrentFilePriority.Skip, "Bỏ qua"),
+            new PriorityChoice(TorrentFilePriority.DoNotDownload, "Bỏ qua"),
             new PriorityChoice(TorrentFilePriority.Low, "Thấp"),
             new PriorityChoice(TorrentFilePriority.Normal, "Bình thường"),
             new PriorityChoice(TorrentFilePriority.High, "Cao"),
-            new PriorityChoice(TorrentFilePriority.Maximum, "Tối đa"),
+            new PriorityChoice(TorrentFilePriority.Highest, "Tối đa"),
         ];
 
         /// <summary>
@@ -132,10 +132,10 @@ namespace Synolin.Torrent.ViewModels
             // Any priority outside the four listed values, Normal included, shows as index 2.
             get => Priority switch
             {
-                TorrentFilePriority.Skip => 0,
+                TorrentFilePriority.DoNotDownload => 0,
                 TorrentFilePriority.Low => 1,
                 TorrentFilePriority.High => 3,
-                TorrentFilePriority.Maximum => 4,
+                TorrentFilePriority.Highest => 4,
                 _ => 2,
             };
             set
@@ -144,10 +144,10 @@ namespace Synolin.Torrent.ViewModels
                 // is not rejected.
                 TorrentFilePriority newPriority = value switch
                 {
-                    0 => TorrentFilePriority.Skip,
+                    0 => TorrentFilePriority.DoNotDownload,
                     1 => TorrentFilePriority.Low,
                     3 => TorrentFilePriority.High,
-                    4 => TorrentFilePriority.Maximum,
+                    4 => TorrentFilePriority.Highest,
                     _ => TorrentFilePriority.Normal,
                 };
 
@@ -159,7 +159,7 @@ namespace Synolin.Torrent.ViewModels
                     // The check state follows the new priority without running the checkbox
                     // handler, which would reset Priority and invoke the callback a second time.
                     _suppressNotification = true;
-                    IsChecked = newPriority != TorrentFilePriority.Skip;
+                    IsChecked = newPriority != TorrentFilePriority.DoNotDownload;
                     _suppressNotification = false;
                     OnPropertyChanged(nameof(SelectedPriorityIndex));
                     OnPropertyChanged(nameof(PriorityText));
@@ -183,7 +183,7 @@ namespace Synolin.Torrent.ViewModels
             {
                 _suppressNotification = true;
                 Priority = entry.Priority;
-                IsChecked = entry.Priority != TorrentFilePriority.Skip;
+                IsChecked = entry.Priority != TorrentFilePriority.DoNotDownload;
                 _suppressNotification = false;
                 OnPropertyChanged(nameof(SelectedPriorityIndex));
                 OnPropertyChanged(nameof(PriorityText));
@@ -235,8 +235,8 @@ namespace Synolin.Torrent.ViewModels
             // High when checked, but becomes Skip and then Normal after unchecking and checking
             // again.
             TorrentFilePriority newPriority = value
-                ? (Priority == TorrentFilePriority.Skip ? TorrentFilePriority.Normal : Priority)
-                : TorrentFilePriority.Skip;
+                ? (Priority == TorrentFilePriority.DoNotDownload ? TorrentFilePriority.Normal : Priority)
+                : TorrentFilePriority.DoNotDownload;
 
             Priority = newPriority;
             OnPropertyChanged(nameof(SelectedPriorityIndex));

@@ -51,7 +51,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         else
         {
             _suppressCallbacks = true;
-            _isChecked = model.Priority != TorrentFilePriority.Skip;
+            _isChecked = model.Priority != TorrentFilePriority.DoNotDownload;
             _selectedPriorityIndex = PriorityToIndex(model.Priority);
             _suppressCallbacks = false;
         }
@@ -240,8 +240,8 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         // Checking a leaf whose priority is Skip promotes it to Normal. Unchecking always forces
         // Skip, while the previous index is overwritten.
         var effective = isChecked
-            ? (priority == TorrentFilePriority.Skip ? TorrentFilePriority.Normal : priority)
-            : TorrentFilePriority.Skip;
+            ? (priority == TorrentFilePriority.DoNotDownload ? TorrentFilePriority.Normal : priority)
+            : TorrentFilePriority.DoNotDownload;
 
         SetSilently(isChecked, PriorityToIndex(effective));
         updates[FullRelativePath] = effective;
@@ -256,7 +256,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
 
         var priority = IndexToPriority(value);
         // Choosing Skip also unticks this node. Any other priority ticks it.
-        SetSilently(priority != TorrentFilePriority.Skip, value);
+        SetSilently(priority != TorrentFilePriority.DoNotDownload, value);
         var updates = new Dictionary<string, TorrentFilePriority>(StringComparer.Ordinal);
         ApplyPriorityToSubtree(priority, updates);
         BubbleUpStateChanges();
@@ -277,7 +277,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         }
 
         // Every leaf gets the same priority, and its check state follows it: Skip means unchecked.
-        SetSilently(priority != TorrentFilePriority.Skip, PriorityToIndex(priority));
+        SetSilently(priority != TorrentFilePriority.DoNotDownload, PriorityToIndex(priority));
         updates[FullRelativePath] = priority;
     }
 
@@ -289,7 +289,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         ProgressPercent = entry.ProgressPercent;
 
         var idx = PriorityToIndex(entry.Priority);
-        var checkedState = entry.Priority != TorrentFilePriority.Skip;
+        var checkedState = entry.Priority != TorrentFilePriority.DoNotDownload;
         // Only rewrites check state and priority when they differ, avoiding redundant
         // notifications. This goes through SetSilently, so engine sync never reports back to the
         // owner.
@@ -420,11 +420,11 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
     /// </summary>
     internal static int PriorityToIndex(TorrentFilePriority priority) => priority switch
     {
-        TorrentFilePriority.Skip => 0,
+        TorrentFilePriority.DoNotDownload => 0,
         TorrentFilePriority.Low => 1,
         TorrentFilePriority.Normal => 2,
         TorrentFilePriority.High => 3,
-        TorrentFilePriority.Maximum => 4,
+        TorrentFilePriority.Highest => 4,
         _ => 2
     };
 
@@ -433,11 +433,11 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
     /// </summary>
     internal static TorrentFilePriority IndexToPriority(int index) => index switch
     {
-        0 => TorrentFilePriority.Skip,
+        0 => TorrentFilePriority.DoNotDownload,
         1 => TorrentFilePriority.Low,
         2 => TorrentFilePriority.Normal,
         3 => TorrentFilePriority.High,
-        4 => TorrentFilePriority.Maximum,
+        4 => TorrentFilePriority.Highest,
         _ => TorrentFilePriority.Normal
     };
 

@@ -7,5 +7,6 @@ public interface ITorrentDialogService
     /// </summary>
     string? PickOpenFile(string title, string filter, string? initialDirectory = null);
     string? PickFolder(string? currentFolder);
+    string? PickSaveFile(string title, string filter, string defaultFileName, string? initialDirectory = null);
     bool Confirm(string title, string message);
 }

@@ -100,7 +100,7 @@ public partial class AddDownloadViewModel : ObservableObject
         // becomes 32.
         _connectionsCount = Math.Clamp(coordinator.Settings.DefaultConnectionsPerFile, 1, 32);
 
-        foreach (var c in Enum.GetValues<DownloadCategory>().Where(c => c != DownloadCategory.None))
+        foreach (var c in Enum.GetValues<DownloadCategory>().Where(c => c != DownloadCategory.All))
         {
             Categories.Add(new CategoryOption(c, FormatHelper.FormatCategory(c)));
         }
@@ -110,15 +110,15 @@ public partial class AddDownloadViewModel : ObservableObject
             Queues.Add(new QueueOption(q.Id, q.Name));
         }
 
-        // First never fails here, because the loop above adds every category except None, and
-        // Other is among them.
-        _selectedCategory = Categories.First(c => c.Value == DownloadCategory.Other);
+        // First never fails here, because the loop above adds every category except All, and
+        // General is among them.
+        _selectedCategory = Categories.First(c => c.Value == DownloadCategory.General);
         // With no queues configured the job still gets a queue id, "main".
         _selectedQueue = Queues.FirstOrDefault() ?? new QueueOption("main", "Hàng đợi chính");
         _saveDirectory = coordinator.Settings.ResolveSaveDirectory(_selectedCategory.Value);
-        // The stored output format is cast to an index and clamped to the three entries of
+        // The stored output format, counted from Ts, is clamped to the three entries of
         // TsOutputFormatOptions, so an out-of-range setting still selects an existing item.
-        _selectedTsOutputFormatIndex = Math.Clamp((int)coordinator.Settings.HlsOutputFormat, 0, TsOutputFormatOptions.Count - 1);
+        _selectedTsOutputFormatIndex = Math.Clamp(coordinator.Settings.HlsOutputFormat - HlsOutputFormat.Ts, 0, TsOutputFormatOptions.Count - 1);
         _autoExtractAfterDownload = coordinator.Settings.AutoExtractArchives;
 
         // The header copy is case-insensitive, so a later Referer or Cookie from the probe
@@ -173,7 +173,7 @@ public partial class AddDownloadViewModel : ObservableObject
     public bool ShowTsConversionOption =>
         ProbedIsHls || MediaRemuxPlanner.IsTsOrHlsUrlOrFileName(UrlInput, ProbedIsHls) || MediaRemuxPlanner.IsTsOrHlsUrlOrFileName(FileName, ProbedIsHls) || (IsBatchMode && BatchUrlExpander.Expand(UrlInput).Any(u => MediaRemuxPlanner.IsTsOrHlsUrlOrFileName(u, false)));
 
-    public bool ShowAutoExtractOption => SelectedCategory?.Value == DownloadCategory.Archive || ArchiveExtractionService.IsSupportedArchive(FileName) || ArchiveExtractionService.IsSupportedArchive(UrlInput) || (IsBatchMode && BatchUrlExpander.Expand(UrlInput).Any(ArchiveExtractionService.IsSupportedArchive));
+    public bool ShowAutoExtractOption => SelectedCategory?.Value == DownloadCategory.Compressed || ArchiveExtractionService.IsSupportedArchive(FileName) || ArchiveExtractionService.IsSupportedArchive(UrlInput) || (IsBatchMode && BatchUrlExpander.Expand(UrlInput).Any(ArchiveExtractionService.IsSupportedArchive));
 
     [RelayCommand]
     private async Task ProbeUrlAsync()
@@ -305,16 +305,16 @@ public partial class AddDownloadViewModel : ObservableObject
             var resolvedName = explicitFileName
                 ?? FileCategoryResolver.ExtractFileNameFromUrlAndHeaders(downloadUrl, null, ProbedMimeType);
 
-            // In batch mode a category left at Other is treated as "not chosen", and each entry is
+            // In batch mode a category left at General is treated as "not chosen", and each entry is
             // categorised from its own resolved name. An explicit category is applied to every
             // entry.
-            var effectiveCategory = isSingle || SelectedCategory.Value != DownloadCategory.Other
+            var effectiveCategory = isSingle || SelectedCategory.Value != DownloadCategory.General
                 ? SelectedCategory.Value
                 : FileCategoryResolver.ResolveCategory(resolvedName);
 
             // A batch entry gets its own category folder only when the user has neither picked a
             // folder nor chosen a category. Otherwise every entry shares SaveDirectory.
-            var effectiveDirectory = isSingle || _directoryManuallyEdited || SelectedCategory.Value != DownloadCategory.Other
+            var effectiveDirectory = isSingle || _directoryManuallyEdited || SelectedCategory.Value != DownloadCategory.General
                 ? SaveDirectory
                 : _coordinator.Settings.ResolveSaveDirectory(effectiveCategory);
 
@@ -324,28 +324,28 @@ public partial class AddDownloadViewModel : ObservableObject
                 saveDirectory: effectiveDirectory,
                 category: effectiveCategory,
                 totalBytes: isSingle ? ProbedSizeBytes : 0,
-                supportsRanges: isSingle && ProbedSupportsRange,
-                etag: isSingle ? ProbedETag : null,
+                supportsRange: isSingle && ProbedSupportsRange,
+                eTag: isSingle ? ProbedETag : null,
                 lastModified: isSingle ? ProbedLastModified : null,
                 mimeType: isSingle ? ProbedMimeType : null,
-                connectionsCount: _connectionsCount,
+                maxConnections: _connectionsCount,
                 queueId: SelectedQueue.Id,
                 customHeaders: customHeaders,
                 referer: _referer,
                 expectedChecksum: null,
                 checksumAlgorithm: "SHA-256",
-                isHlsStream: ProbedIsHls,
+                isHls: ProbedIsHls,
                 startImmediately: startNow,
-                pathAllocator: _coordinator.AllocateUniquePath);
+                uniquePathAllocator: _coordinator.AllocateUniquePath);
 
             // The index is only used as an output format when it names a defined HlsOutputFormat
             // value, and only for a job whose URL or file name looks like TS or HLS. Otherwise
             // TargetTsOutputFormat is left as the factory set it.
-            if (Enum.IsDefined(typeof(HlsOutputFormat), SelectedTsOutputFormatIndex) &&
+            if (Enum.IsDefined(HlsOutputFormat.Ts + SelectedTsOutputFormatIndex) &&
                 (MediaRemuxPlanner.IsTsOrHlsUrlOrFileName(downloadUrl, job.IsHlsStream) ||
                  MediaRemuxPlanner.IsTsOrHlsUrlOrFileName(job.FileName, job.IsHlsStream)))
             {
-                job.TargetTsOutputFormat = (HlsOutputFormat)SelectedTsOutputFormatIndex;
+                job.TargetTsOutputFormat = HlsOutputFormat.Ts + SelectedTsOutputFormatIndex;
             }
 
             job.AutoExtractAfterDownload = AutoExtractAfterDownload &&

@@ -47,7 +47,7 @@ public partial class AddTorrentViewModel : ObservableObject
 
         // The tree calls back on every selection change, so the size text follows the checked
         // files.
-        FileTree = new(onSelectionChanged: UpdateSelectedSizeSummary);
+        FileTree = new(onSelectionSummaryChanged: UpdateSelectedSizeSummary);
 
         // Categories
         foreach (TorrentCategory category in Enum.GetValues<TorrentCategory>().Where(c => c != TorrentCategory.Unknown))

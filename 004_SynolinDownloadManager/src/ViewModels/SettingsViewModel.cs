@@ -93,7 +93,7 @@ public partial class SettingsViewModel : ObservableObject
         _autoStartBrowserDownloads = settings.AutoStartBrowserDownloads;
         // Clamps a stored format value that lies outside the three listed options, so the
         // selection index always points at an existing entry in HlsOutputFormatOptions.
-        _selectedHlsOutputFormatIndex = Math.Clamp((int)settings.HlsOutputFormat, 0, HlsOutputFormatOptions.Count - 1);
+        _selectedHlsOutputFormatIndex = Math.Clamp(settings.HlsOutputFormat - HlsOutputFormat.Ts, 0, HlsOutputFormatOptions.Count - 1);
         _extensionFolderPath = ResolveExtensionFolderPath();
 
         // The All category is skipped because it doesn't map to a save folder of its own. Each
@@ -155,12 +155,12 @@ public partial class SettingsViewModel : ObservableObject
         // example, 80 is saved as 1024.
         _settings.BrowserBridgePort = Math.Clamp(BrowserBridgePort, 1024, 65535);
         _settings.AutoStartBrowserDownloads = AutoStartBrowserDownloads;
-        // The list index is cast straight to HlsOutputFormat, so HlsOutputFormatOptions must stay
-        // in the same order as the enum values. An index that matches no defined value falls back
-        // to KeepTs.
-        _settings.HlsOutputFormat = Enum.IsDefined(typeof(HlsOutputFormat), SelectedHlsOutputFormatIndex)
-            ? (HlsOutputFormat)SelectedHlsOutputFormatIndex
-            : HlsOutputFormat.KeepTs;
+        // The list index counts from HlsOutputFormat.Ts, so HlsOutputFormatOptions must stay in
+        // the same order as the enum values Ts, Mp4, Mkv. An index that matches no defined value falls back
+        // to Ts.
+        _settings.HlsOutputFormat = Enum.IsDefined(HlsOutputFormat.Ts + SelectedHlsOutputFormatIndex)
+            ? HlsOutputFormat.Ts + SelectedHlsOutputFormatIndex
+            : HlsOutputFormat.Ts;
 
         // Writes every category's folder, including those left unchanged, and replaces whatever
         // entry was there before.

@@ -308,6 +308,9 @@ public partial class MainWindow : Window
         var win = new CreateTorrentDialog(vm);
         ConfigureDetachedWindow(win);
         win.ShowDialog();
+        // A torrent the dialog added for seeding is listed like one added through AddTorrentDialog.
+        if (vm.AddedTorrent is not null)
+            _ = _viewModel.Torrent.RegisterAddedTorrentAsync(vm.AddedTorrent);
     }
 
     private void OpenTorrentSettingsDialog()

@@ -20,6 +20,9 @@ public sealed class AppSettings
     public bool AutoOpenProgressWindow { get; set; } = true;
     public bool MinimizeToTrayOnClose { get; set; } = true;
     public bool RunOnWindowsStartup { get; set; } = true;
+    /// <summary>
+    /// Stored with the settings so a loader can tell older saved files apart from this layout.
+    /// </summary>
     public int SettingsSchemaVersion { get; set; } = 2;
     public int BrowserBridgePort { get; set; } = 45789;
     public bool AutoCheckUpdatesOnStartup { get; set; } = true;
@@ -51,6 +54,9 @@ public sealed class AppSettings
         return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
     }
 
+    /// <summary>
+    /// General maps to the root itself while every other category gets a subfolder under it.
+    /// </summary>
     public static Dictionary<DownloadCategory, string> CreateDefaultCategoryFolders()
     {
         var root = GetDefaultDownloadsFolder();

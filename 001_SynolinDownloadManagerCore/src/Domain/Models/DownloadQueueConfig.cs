@@ -12,9 +12,15 @@ public sealed class DownloadQueueConfig
     public int MaxConcurrentJobs { get; set; } = 3;
     public bool EnableSchedule { get; set; }
     public TimeSpan StartTime { get; set; } = TimeSpan.Zero;
+    /// <summary>
+    /// Null means no stop time is set.
+    /// </summary>
     public TimeSpan? StopTime { get; set; }
     public PostQueueAction PostAction { get; set; } = PostQueueAction.None;
     public bool IsRunning { get; set; }
+    /// <summary>
+    /// DateOnly so a scheduled start can be recorded at most once per calendar day.
+    /// </summary>
     public DateOnly? LastScheduledStartDate { get; set; }
 
     /// <summary>

@@ -14,7 +14,9 @@ public enum DownloadStatus
     Paused,
     Completed,
     Failed,
-    Canceled
+    Canceled,
+    Scheduled,
+    Converting
 }
 
 public enum SegmentStatus
@@ -22,10 +24,10 @@ public enum SegmentStatus
     Pending,
     Connecting,
     Receiving,
-    Downloading,
     Completed,
     Failed,
-    Paused
+    Paused,
+    Downloading
 }
 
 public enum DownloadCategory
