@@ -90,6 +90,7 @@ public sealed class AppUpdateOrchestrator
         string? error;
         try
         {
+            _client.ManifestUrl = viewModel.Engine.Settings.UpdateManifestUrl;
             (manifest, error) = await _client.FetchManifestAsync();
         }
         finally

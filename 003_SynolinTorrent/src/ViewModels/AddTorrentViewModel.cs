@@ -71,7 +71,7 @@ public partial class AddTorrentViewModel : ObservableObject
 
         FileTree = new TorrentFileTreeViewModel(onSelectionSummaryChanged: UpdateSelectedSizeSummary);
 
-        foreach (var category in Enum.GetValues<TorrentCategory>().Where(c => c != TorrentCategory.All))
+        foreach (var category in Enum.GetValues<TorrentCategory>().Where(c => c != TorrentCategory.Unknown))
         {
             Categories.Add(new CategoryOption(category, TorrentFormatHelper.FormatCategory(category)));
         }

@@ -64,6 +64,7 @@ public sealed class AppUpdateOrchestrator
                 viewModel.StatusMessage = "Đang kiểm tra phiên bản mới...";
             }
 
+            _client.ManifestUrl = viewModel.Coordinator.Settings.UpdateManifestUrl;
             var (manifest, error) = await _client.FetchManifestAsync();
             viewModel.IsCheckingUpdate = false;
 

@@ -120,7 +120,7 @@ public partial class TorrentWorkspaceViewModel : ObservableObject, IDisposable
     /// </summary>
     public int DownloadingCount => Torrents.Count(t => t.Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Hashing);
     public int SeedingCount => Torrents.Count(t => t.Status == TorrentItemStatus.Seeding);
-    public int PausedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopped);
+    public int PausedCount => Torrents.Count(t => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.ForcedPaused or TorrentItemStatus.Stopped);
     /// <summary>
     /// Overlaps other counters: a seeding torrent counts here and in SeedingCount, and a paused
     /// torrent at 100% counts here and in PausedCount.
@@ -598,7 +598,7 @@ public partial class TorrentWorkspaceViewModel : ObservableObject, IDisposable
         {
             "Downloading" => t.Status is TorrentItemStatus.FetchingMetadata or TorrentItemStatus.Downloading or TorrentItemStatus.Queued or TorrentItemStatus.Hashing,
             "Seeding"     => t.Status == TorrentItemStatus.Seeding,
-            "Paused"      => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.Stopped,
+            "Paused"      => t.Status is TorrentItemStatus.Paused or TorrentItemStatus.ForcedPaused or TorrentItemStatus.Stopped,
             "Completed"   => t.Status is TorrentItemStatus.Seeding or TorrentItemStatus.Completed || t.ProgressPercent >= 100,
             _             => true
         };

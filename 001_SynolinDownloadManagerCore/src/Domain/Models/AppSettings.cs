@@ -26,6 +26,8 @@ public sealed class AppSettings
     public int SettingsSchemaVersion { get; set; } = 2;
     public int BrowserBridgePort { get; set; } = 45789;
     public bool AutoCheckUpdatesOnStartup { get; set; } = true;
+    /// <summary>Where the update check fetches its manifest (JSON); empty until one is set.</summary>
+    public string UpdateManifestUrl { get; set; } = string.Empty;
     public string? IgnoredUpdateVersion { get; set; }
     public DateTime? UpdateRemindAfterUtc { get; set; }
     public string? LastNotifiedAppVersion { get; set; }

@@ -22,6 +22,8 @@ public sealed class TorrentAppSettings
 
     public int ListenPort { get; set; } = 51413;
     public int IpcPort { get; set; } = DefaultIpcPort;
+    /// <summary>Where the update check fetches its manifest (JSON); empty until one is set.</summary>
+    public string UpdateManifestUrl { get; set; } = string.Empty;
     public bool EnableDht { get; set; } = true;
     public bool EnablePex { get; set; } = true;
     public bool EnableLpd { get; set; } = true;

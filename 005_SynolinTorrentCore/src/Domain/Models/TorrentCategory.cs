@@ -10,5 +10,6 @@ public enum TorrentCategory
     Software,
     Music,
     Documents,
-    Other
+    Other,
+    Unknown
 }

@@ -14,5 +14,6 @@ public enum TorrentItemStatus
     Paused,            // user paused
     Stopped,           // stop_seed_at_ratio hit or user explicit stop
     Completed,         // file moved to final destination
-    Error              // see ErrorMessage
+    Error,             // see ErrorMessage
+    ForcedPaused
 }

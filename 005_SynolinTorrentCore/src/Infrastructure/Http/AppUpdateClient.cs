@@ -11,20 +11,10 @@ namespace Synolin.Torrent.Core.Infrastructure.Http;
 /// </summary>
 public sealed class AppUpdateClient
 {
-    /// <summary>
-    /// The address the apps check by default. No update server address is known to this code
-    /// base, so it is empty and a check reports that no address is set.
-    /// </summary>
-    public const string DefaultManifestUrl = "";
-
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    public AppUpdateClient(string? manifestUrl = null)
-    {
-        ManifestUrl = manifestUrl ?? DefaultManifestUrl;
-    }
-
-    public string ManifestUrl { get; }
+    /// <summary>Set from the app's settings (UpdateManifestUrl) before each check; empty means none is set.</summary>
+    public string ManifestUrl { get; set; } = string.Empty;
 
     /// <summary>Returns the manifest, or null and the reason when it cannot be fetched or read.</summary>
     public async Task<(AppUpdateManifest? Manifest, string? Error)> FetchManifestAsync(CancellationToken cancellationToken = default)
