@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using MonoTorrent;
 using Synolin.Torrent.Core.Domain.Models;
 using Synolin.Torrent.Core.Domain.Services;
 using Synolin.Torrent.Core.Infrastructure.Engine;
@@ -22,15 +21,15 @@ public sealed class EngineServiceTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    // Makes folder "pack" with two files and its .torrent; the data stays under _dir/src.
-    private async Task<string> MakeTorrentAsync()
+    // Makes folder "pack" with two files and its .torrent through the Create Torrent job; the data stays under _dir/src.
+    internal async Task<string> MakeTorrentAsync()
     {
         string src = Directory.CreateDirectory(Path.Combine(_dir, "src", "pack")).FullName;
         File.WriteAllBytes(Path.Combine(src, "a.bin"), Enumerable.Range(0, 40000).Select(i => (byte)i).ToArray());
         File.WriteAllBytes(Path.Combine(src, "b.bin"), Enumerable.Range(0, 30000).Select(i => (byte)(i * 7)).ToArray());
         string path = Path.Combine(_dir, "pack.torrent");
-        File.WriteAllBytes(path, await new TorrentCreator { PieceLength = 16384 }.CreateAsync(src));
-        return path;
+        return await new TorrentFileCreatorService().CreateTorrentAsync(
+            new TorrentCreateOptions { SourcePath = src, OutputTorrentPath = path, PieceLengthBytes = 16384 }, null, CancellationToken.None);
     }
 
     private async Task<TorrentLiveSnapshot> PollAsync(Guid id) => (await _engine.PollSnapshotsAsync()).Single(s => s.Id == id);
