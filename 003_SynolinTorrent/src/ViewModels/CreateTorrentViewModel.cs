@@ -28,6 +28,8 @@ public partial class CreateTorrentViewModel : ObservableObject
     [ObservableProperty] private string _statusText = "Chọn tệp hoặc thư mục để đóng gói thành tệp .torrent";
     [ObservableProperty] private string _errorMessage = string.Empty;
 
+    public TorrentRecord? AddedTorrent { get; private set; }
+
     public bool CanCreate => !IsCreating && !string.IsNullOrWhiteSpace(SourcePath);
 
     public IReadOnlyList<PieceSizeOption> PieceSizeOptions { get; } =
@@ -138,7 +140,7 @@ public partial class CreateTorrentViewModel : ObservableObject
                     ? Path.GetDirectoryName(SourcePath) ?? _engine.Settings.DefaultSaveDirectory
                     : Path.GetDirectoryName(SourcePath.TrimEnd(Path.DirectorySeparatorChar)) ?? _engine.Settings.DefaultSaveDirectory;
                 
-                await _engine.AddTorrentAsync(resultPath, saveRoot, Core.Domain.Services.MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), Path.GetFileName(SourcePath)), isSequential: false, startImmediately: true);
+                AddedTorrent = await _engine.AddTorrentAsync(resultPath, saveRoot, Core.Domain.Services.MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), Path.GetFileName(SourcePath)), isSequential: false, startImmediately: true);
             }
 
             StatusText = "Đã tạo xong: " + Path.GetFileName(resultPath);

@@ -122,6 +122,8 @@ public partial class MainWindow : Window
             Owner = this
         };
         _ = dialog.ShowDialog();
+        if (createViewModel.AddedTorrent is not null)
+            _viewModel.OnTorrentAdded(createViewModel.AddedTorrent);
     }
 
     private async void OpenSettingsDialog()
