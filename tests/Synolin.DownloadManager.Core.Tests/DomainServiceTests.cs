@@ -40,6 +40,20 @@ public class DomainServiceTests
     }
 
     [Fact]
+    public void WorkStealer_KeepsNewerTailOfARolledBackTail()
+    {
+        var gate = new object();
+        var segments = new List<DownloadSegment> { new() { StartOffset = 0, CurrentOffset = 0, EndOffset = 2_999_999 } };
+        var first = DynamicWorkStealer.AcquireNextOrStealSegment(segments, gate, true)!;
+        var stolen = DynamicWorkStealer.AcquireNextOrStealSegment(segments, gate, true)!;
+        first.CurrentOffset = 1_000_000;
+        var newer = DynamicWorkStealer.AcquireNextOrStealSegment(segments, gate, true)!;
+        Assert.True(DynamicWorkStealer.TryRollbackStolenSegment(segments, gate, stolen));
+        Assert.False(DynamicWorkStealer.TryRollbackStolenSegment(segments, gate, newer));
+        Assert.Equal(2_999_999, segments[^1].EndOffset);
+    }
+
+    [Fact]
     public void QueuePolicy_RespectsQueueAndGlobalCaps()
     {
         var queues = new List<DownloadQueueConfig> { new() { Id = "a", MaxConcurrentJobs = 1 }, new() { Id = "b", MaxConcurrentJobs = 5 } };
@@ -185,6 +199,10 @@ public class DomainServiceTests
         var video = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "v", StreamUrl = "https://youtu.be/abc" }, dir, 4, Alloc);
         Assert.Equal("https://i.ytimg.com/vi/abc/hqdefault.jpg", video.ThumbnailUrl);
     }
+
+    [Fact]
+    public void JobFactory_TakesNullCustomHeaders() => Assert.Empty(DownloadJobFactory.CreateFromUrl("https://f.example/a.zip", null, Path.GetTempPath(),
+        DownloadCategory.General, 0, false, null, null, null, 1, null, null, null, null, "SHA-256", false, true, Alloc).CustomHeaders);
 
     [Fact]
     public void HtmlAnalyzer_ExtractsPageMediaAndSkipsAds()

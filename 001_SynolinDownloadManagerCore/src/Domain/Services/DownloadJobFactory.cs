@@ -114,7 +114,7 @@ public static class DownloadJobFactory
             Category = category,
             Status = startImmediately ? DownloadStatus.Queued : DownloadStatus.Paused,
             MaxConnections = Math.Clamp(maxConnections, 1, 32),
-            CustomHeaders = new Dictionary<string, string>(customHeaders, StringComparer.OrdinalIgnoreCase),
+            CustomHeaders = new Dictionary<string, string>(customHeaders ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase),
             QueueId = queueId,
             ExpectedChecksum = string.IsNullOrWhiteSpace(expectedChecksum) ? null : expectedChecksum.Trim(),
             ChecksumAlgorithm = string.IsNullOrWhiteSpace(checksumAlgorithm) ? "SHA-256" : checksumAlgorithm,

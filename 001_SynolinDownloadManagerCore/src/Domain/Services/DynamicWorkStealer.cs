@@ -196,9 +196,9 @@ public static class DynamicWorkStealer
             }
 
             var original = stolen.StolenFrom;
-            // The source must still end just before the tail; if it was split again since then,
-            // merging would overlap the newer tail.
-            if (original is null || original.EndOffset != stolen.StartOffset - 1)
+            // The source must still be in the list and end just before the tail; if it was split
+            // again since then, merging would overlap the newer tail.
+            if (original is null || !segments.Contains(original) || original.EndOffset != stolen.StartOffset - 1)
             {
                 return false;
             }

@@ -14,13 +14,14 @@ public sealed class HlsStreamDownloader : IDisposable
 {
     private readonly HttpClient _textClient;
     private readonly HttpClient _binaryClient;
-    private readonly bool _ownsClients;
+    private readonly bool _ownsTextClient;
+    private readonly bool _ownsBinaryClient;
 
     public HlsStreamDownloader(HttpClient? textClient = null, HttpClient? binaryClient = null)
     {
-        // Clients are owned only when neither was supplied. If just one is passed, the created one
-        // is never disposed.
-        _ownsClients = textClient is null && binaryClient is null;
+        // Only a client created here is owned and disposed.
+        _ownsTextClient = textClient is null;
+        _ownsBinaryClient = binaryClient is null;
         _textClient = textClient ?? HttpClientFactoryHelper.CreateTextClient(TimeSpan.FromSeconds(30));
         _binaryClient = binaryClient ?? HttpClientFactoryHelper.CreateBinaryClient(TimeSpan.FromMinutes(10));
     }
@@ -251,7 +252,9 @@ public sealed class HlsStreamDownloader : IDisposable
                 }
 
                 raw = HlsSegmentPayloadNormalizer.NormalizeSegmentBytes(raw);
-                await File.WriteAllBytesAsync(partPath, raw, cancellationToken).ConfigureAwait(false);
+                // Written under another name first, so a part cut short by a pause is not skipped as done.
+                await File.WriteAllBytesAsync(partPath + ".part", raw, cancellationToken).ConfigureAwait(false);
+                File.Move(partPath + ".part", partPath, true);
                 
                 onBytesRecorded(raw.Length);
                 speedCalc.RecordBytes(raw.Length);
@@ -375,10 +378,9 @@ public sealed class HlsStreamDownloader : IDisposable
 
     public void Dispose()
     {
-        if (_ownsClients)
-        {
+        if (_ownsTextClient)
             _textClient.Dispose();
+        if (_ownsBinaryClient)
             _binaryClient.Dispose();
-        }
     }
 }
