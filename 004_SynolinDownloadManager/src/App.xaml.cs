@@ -1,6 +1,7 @@
 /*
  * Keeps one running process per session with a named mutex: a later launch wakes the running one
- * over loopback HTTP and exits, while the first launch builds the main window. Arguments choose a
+ * over loopback HTTP, hands it any magnet link or torrent file and exits, while the first launch
+ * builds the main window. Arguments choose a
  * hidden tray start, post-update or extension-setup mode, and a magnet link or existing torrent
  * file for a quick download. The mutex is held until OnExit releases it.
  */
@@ -47,7 +48,7 @@ public partial class App : Application
         }
 
         // Another process holds the name. Extension setup or a visible launch wakes it, while a
-        // tray launch just exits.
+        // tray launch just exits. A magnet link or torrent file is posted to its download route.
         if (!hasExistingInstance)
         {
             if (isExtensionSetupLaunch)
@@ -57,6 +58,10 @@ public partial class App : Application
             else if (!startInTray)
             {
                 WakeExistingInstance("show-main");
+            }
+            if (quickDownloadUrl is not null)
+            {
+                WakeExistingInstance("download", System.Text.Json.JsonSerializer.Serialize(new { url = quickDownloadUrl }));
             }
             Shutdown();
             return;
@@ -89,13 +94,13 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private static void WakeExistingInstance(string endpoint)
+    private static void WakeExistingInstance(string endpoint, string body = "{}")
     {
         try
         {
             // Blocks for at most the 2-second timeout, and failures are ignored.
             using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-            using var content = new System.Net.Http.StringContent("{}", System.Text.Encoding.UTF8, "application/json");
+            using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
             client.PostAsync($"http://127.0.0.1:45789/api/v1/{endpoint}", content)
                 .GetAwaiter().GetResult();
         }

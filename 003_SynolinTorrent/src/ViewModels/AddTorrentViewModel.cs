@@ -43,6 +43,10 @@ public partial class AddTorrentViewModel : ObservableObject
     /// still exists, and any source change clears it.
     /// </summary>
     private string? _cachedMetadataTorrentPath;
+    /// <summary>
+    /// Each inspection takes the next number, so one that a newer inspection replaced is dropped.
+    /// </summary>
+    private int _inspectionVersion;
 
     /// <summary>
     /// Confirm needs a parsable source, a non-blank folder, and no inspect or commit in progress.
@@ -102,6 +106,7 @@ public partial class AddTorrentViewModel : ObservableObject
 
     public async Task InspectCurrentInputAsync()
     {
+        var version = ++_inspectionVersion;
         // The previous preview is cleared first, so unparsable input leaves no stale file list or
         // size behind.
         ErrorMessage = string.Empty;
@@ -118,6 +123,8 @@ public partial class AddTorrentViewModel : ObservableObject
             TorrentTitle = "Chưa nạp dữ liệu";
             InfoHashText = "--";
             TotalSizeText = "--";
+            // An older inspection may still run, and it no longer clears IsBusy.
+            IsBusy = false;
             return;
         }
 
@@ -126,16 +133,21 @@ public partial class AddTorrentViewModel : ObservableObject
         try
         {
             var info = await _engine.InspectInputAsync(SourceInput);
-            ApplyPreviewInfo(info);
+            if (version == _inspectionVersion)
+                ApplyPreviewInfo(info);
         }
         catch (Exception ex)
         {
-            ErrorMessage = ex.Message;
+            if (version == _inspectionVersion)
+                ErrorMessage = ex.Message;
         }
         finally
         {
-            IsBusy = false;
-            OnPropertyChanged(nameof(CanConfirm));
+            if (version == _inspectionVersion)
+            {
+                IsBusy = false;
+                OnPropertyChanged(nameof(CanConfirm));
+            }
         }
     }
 

@@ -728,9 +728,17 @@ public sealed class DownloadCoordinatorService : IDisposable
         catch (IOException)
         {
             previewPath = Path.Combine(previewDir, $"preview_{job.Id:N}{extension}");
-            if (CopyLeadingBytesSafely(sourcePath, previewPath, maxPreviewBytes) <= 0)
+            try
             {
-                return (false, "Tệp đang tải chưa đủ dữ liệu để xem trước.");
+                if (CopyLeadingBytesSafely(sourcePath, previewPath, maxPreviewBytes) <= 0)
+                {
+                    return (false, "Tệp đang tải chưa đủ dữ liệu để xem trước.");
+                }
+            }
+            catch (IOException ex)
+            {
+                // Both preview files may still be held open by the player.
+                return (false, "Không thể tạo bản xem trước: " + ex.Message);
             }
         }
 

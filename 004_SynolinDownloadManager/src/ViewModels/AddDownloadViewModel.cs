@@ -392,17 +392,22 @@ public partial class AddDownloadViewModel : ObservableObject
         var urls = BatchUrlExpander.Expand(value);
         if (urls.Count == 1)
         {
-            // New single input invalidates the earlier probe's size, range and HLS flags. The
-            // ETag, Last-Modified and MIME values are not cleared here.
+            // New single input invalidates the earlier probe's size, range, HLS flag, ETag,
+            // Last-Modified and MIME values.
             ProbedSizeBytes = -1;
             ProbedSupportsRange = false;
             ProbedIsHls = false;
+            ProbedETag = null;
+            ProbedLastModified = null;
+            ProbedMimeType = null;
             HasProbeError = false;
             ProbeStatusText = "Chưa rõ dung lượng";
             UpdatePreviewFromUrl(urls[0]);
         }
         else if (urls.Count > 1)
         {
+            // A batch is not probed, so the HLS flag of an earlier single probe does not hold.
+            ProbedIsHls = false;
             HasProbeError = false;
             ProbeStatusText = $"Phát hiện {urls.Count} liên kết.";
             if (!_fileNameManuallyEdited)

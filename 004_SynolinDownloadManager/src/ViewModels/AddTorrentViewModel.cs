@@ -83,6 +83,8 @@ public partial class AddTorrentViewModel : ObservableObject
     private long _inspectedTotalBytes;
     private CancellationTokenSource? _metadataCts;
     private string? _cachedMetadataTorrentPath;
+    // Each inspection takes the next number, so one that a newer inspection replaced is dropped.
+    private int _inspectionVersion;
 
     partial void OnSourceInputChanged(string value)
     {
@@ -109,6 +111,7 @@ public partial class AddTorrentViewModel : ObservableObject
 
     public async Task InspectCurrentInputAsync()
     {
+        int version = ++_inspectionVersion;
         ErrorMessage = string.Empty;
         // The old preview is cleared before parsing, so input that does not parse leaves an empty
         // tree and placeholder text.
@@ -125,27 +128,32 @@ public partial class AddTorrentViewModel : ObservableObject
             TorrentTitle = "Chưa nạp dữ liệu";
             InfoHashText = "--";
             TotalSizeText = "--";
+            // An older inspection may still run, and it no longer clears IsBusy.
+            IsBusy = false;
             return;
         }
 
         // IsBusy stays set while the engine inspects the input, so CanConfirm stays false until
-        // the finally block.
+        // the finally block of the latest inspection.
         IsBusy = true;
         OnPropertyChanged(nameof(CanConfirm));
 
         try
         {
             TorrentPreviewInfo info = await _engine.InspectInputAsync(SourceInput);
-            ApplyPreviewInfo(info);
+            if (version == _inspectionVersion) ApplyPreviewInfo(info);
         }
         catch (Exception ex)
         {
-            ErrorMessage = ex.Message;
+            if (version == _inspectionVersion) ErrorMessage = ex.Message;
         }
         finally
         {
-            IsBusy = false;
-            OnPropertyChanged(nameof(CanConfirm));
+            if (version == _inspectionVersion)
+            {
+                IsBusy = false;
+                OnPropertyChanged(nameof(CanConfirm));
+            }
         }
     }
 

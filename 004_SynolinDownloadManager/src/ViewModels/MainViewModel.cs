@@ -599,8 +599,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // Persists whatever the model currently holds; nothing is validated here.
         vm.NotifyAllDisplayProperties();
-        await SaveStateQuietAsync();
-        StatusMessage = $"Đã lưu mã băm và HTTP header cho {vm.FileName}.";
+        if (await SaveStateQuietAsync())
+        {
+            StatusMessage = $"Đã lưu mã băm và HTTP header cho {vm.FileName}.";
+        }
     }
 
     public void EnqueueJobs(IReadOnlyList<DownloadJob> newJobs, bool startImmediately, bool allowProgressWindow = true)
@@ -1272,17 +1274,20 @@ public partial class MainViewModel : ObservableObject, IDisposable
         FilteredJobs.Refresh();
     }
 
-    private async Task SaveStateQuietAsync()
+    private async Task<bool> SaveStateQuietAsync()
     {
         try
         {
-            // Fire-and-forget callers discard this task, so exceptions are swallowed here. Each
-            // save writes the full job list, so a later successful save covers a failed one.
+            // Fire-and-forget callers discard this task, so exceptions are caught here and shown in
+            // the status line. Each save writes the full job list, so a later successful save
+            // covers a failed one.
             await Coordinator.SaveStateAsync(Jobs.Select(j => j.Model));
+            return true;
         }
-        catch
+        catch (Exception ex)
         {
-            // Ignored safely on background saving
+            StatusMessage = "Lỗi lưu dữ liệu: " + ex.Message;
+            return false;
         }
     }
 
