@@ -24,7 +24,7 @@ public partial class ThemedMessageBox : Window
 
     /// <summary>
     /// Stays None when the window is closed other than through a button or Escape; Show maps that
-    /// to OK.
+    /// to OK for a lone OK button and to Cancel otherwise.
     /// </summary>
     private MessageBoxResult _result = MessageBoxResult.None;
 
@@ -172,8 +172,10 @@ public partial class ThemedMessageBox : Window
             ShowInTaskbar = false
         };
         dlg.ShowDialog();
-        // A window closed without a button (for example by the system close command) reports OK.
-        return dlg._result == MessageBoxResult.None ? MessageBoxResult.OK : dlg._result;
+        // A window closed without a button (for example by the system close command) reports OK
+        // when OK is the only button, and Cancel, as Escape does, when there is a choice.
+        return dlg._result != MessageBoxResult.None ? dlg._result
+            : buttons == MessageBoxButton.OK ? MessageBoxResult.OK : MessageBoxResult.Cancel;
     }
 
     /// <summary>
@@ -220,7 +222,7 @@ public partial class ThemedMessageBox : Window
     /// </summary>
     public static async Task<bool> RetryCancel(string? title, string? question, Window? owner = null, string? glyphOverride = null)
         => (await ShowAsync(owner, title, question, MessageBoxButton.OKCancel,
-            MessageBoxImage.Warning, glyphOverride)) == MessageBoxResult.OK;
+            MessageBoxImage.Warning, glyphOverride, btn3Text: L("Common_Retry", "Thử lại"))) == MessageBoxResult.OK;
 
     /// <summary>
     /// Convenience: single OK button with optional glyph override.

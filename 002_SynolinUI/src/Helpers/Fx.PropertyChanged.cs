@@ -16,12 +16,16 @@ public static partial class Fx
         if (d is not Canvas host || e.NewValue is not true) return;
 
         // The attached host is the button's template canvas, so the button is its TemplatedParent.
-        host.Loaded += (_, _) =>
+        // The click is wired on the first Loaded only, as Loaded fires again after each unload.
+        RoutedEventHandler? onLoaded = null;
+        onLoaded = (_, _) =>
         {
+            host.Loaded -= onLoaded;
             if (host.TemplatedParent is System.Windows.Controls.Primitives.ButtonBase button)
             {
                 button.PreviewMouseLeftButtonDown += (_, args) => PlayRipple(host, args);
             }
         };
+        host.Loaded += onLoaded;
     }
 }

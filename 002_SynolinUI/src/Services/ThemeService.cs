@@ -221,8 +221,8 @@ public static partial class ThemeService
         if (key == Current) return;
 
         // The event can arrive off the UI thread; BeginInvoke queues the apply without blocking
-        // the sender.
-        Application.Current?.Dispatcher.BeginInvoke(() => ApplyKey(key));
+        // the sender. A fixed palette chosen before the queued apply runs is kept.
+        Application.Current?.Dispatcher.BeginInvoke(() => { if (Choice.Mode == ColorMode.System) ApplyKey(key); });
     }
 
     /// <summary>

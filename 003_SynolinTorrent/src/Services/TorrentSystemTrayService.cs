@@ -74,7 +74,8 @@ public sealed class TorrentSystemTrayService : IDisposable
             var resource = System.Windows.Application.GetResourceStream(uri);
             if (resource is not null)
             {
-                return new Icon(resource.Stream);
+                using var stream = resource.Stream;
+                return new Icon(stream);
             }
         }
         catch

@@ -138,7 +138,7 @@ public partial class CreateTorrentViewModel : ObservableObject
                 // there is no parent, as for a drive root.
                 var saveRoot = !Directory.Exists(SourcePath)
                     ? Path.GetDirectoryName(SourcePath) ?? _engine.Settings.DefaultSaveDirectory
-                    : Path.GetDirectoryName(SourcePath.TrimEnd(Path.DirectorySeparatorChar)) ?? _engine.Settings.DefaultSaveDirectory;
+                    : Path.GetDirectoryName(SourcePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? _engine.Settings.DefaultSaveDirectory;
                 
                 AddedTorrent = await _engine.AddTorrentAsync(resultPath, saveRoot, Core.Domain.Services.MagnetAndTorrentInputParser.InferCategoryFromFiles(Array.Empty<string>(), Path.GetFileName(SourcePath)), isSequential: false, startImmediately: true);
             }

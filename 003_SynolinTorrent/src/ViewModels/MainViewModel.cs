@@ -543,6 +543,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             TotalUploadSpeed = totalUp;
             IsAltSpeedActive = Engine.IsAlternativeSpeedActive;
             BlockedIpRangesCount = Engine.BlockedIpRangeCount;
+            // Refreshed once after all snapshots, so rows whose status or speed changed move into
+            // or out of the filter and into their sorted place.
+            FilteredTorrents.Refresh();
             NotifyCountersAndSummary();
         }
         catch { }

@@ -30,6 +30,9 @@ public sealed class MonoTorrentEngineService : IDisposable
     /// would count the session twice.
     /// </summary>
     private readonly ConcurrentDictionary<Guid, (long Received, long Sent)> _flushedSessionTraffic = new();
+    // A poll's save and a pause or stop can flush the same torrent at once; both read and add the
+    // same delta unless the mark and the base move together.
+    private readonly object _trafficLock = new();
     /// <summary>
     /// Entries are added only once each torrent first has metadata, so that torrent's files,
     /// trackers and peers are sent once even when another torrent is the detailed one. The byte
@@ -852,19 +855,22 @@ public sealed class MonoTorrentEngineService : IDisposable
     /// </summary>
     private (long Received, long Sent) ReadCumulativeTraffic(Guid id, TorrentRecord record, TorrentManager manager)
     {
-        // Cộng dồn: Cumulative = Persisted_Base + (Session_Raw_Monitor - Session_Raw_At_Last_Flush)
-        long sessionReceived = manager.Monitor.DataBytesReceived;
-        long sessionSent = manager.Monitor.DataBytesSent;
+        lock (_trafficLock)
+        {
+            // Cộng dồn: Cumulative = Persisted_Base + (Session_Raw_Monitor - Session_Raw_At_Last_Flush)
+            long sessionReceived = manager.Monitor.DataBytesReceived;
+            long sessionSent = manager.Monitor.DataBytesSent;
 
-        (long baseReceived, long baseSent) = _flushedSessionTraffic.GetValueOrDefault(id, (0, 0));
+            (long baseReceived, long baseSent) = _flushedSessionTraffic.GetValueOrDefault(id, (0, 0));
 
-        // If the live counter is below the last flushed mark, the manager's monitor has restarted
-        // from zero, so the whole current value counts as new traffic. Example: base 500, live
-        // 120, delta 120 rather than a negative 380.
-        long deltaReceived = sessionReceived >= baseReceived ? sessionReceived - baseReceived : sessionReceived;
-        long deltaSent = sessionSent >= baseSent ? sessionSent - baseSent : sessionSent;
+            // If the live counter is below the last flushed mark, the manager's monitor has restarted
+            // from zero, so the whole current value counts as new traffic. Example: base 500, live
+            // 120, delta 120 rather than a negative 380.
+            long deltaReceived = sessionReceived >= baseReceived ? sessionReceived - baseReceived : sessionReceived;
+            long deltaSent = sessionSent >= baseSent ? sessionSent - baseSent : sessionSent;
 
-        return (record.DownloadedBytesBase + deltaReceived, record.UploadedBytesBase + deltaSent);
+            return (record.DownloadedBytesBase + deltaReceived, record.UploadedBytesBase + deltaSent);
+        }
     }
 
     /// <summary>
@@ -872,21 +878,24 @@ public sealed class MonoTorrentEngineService : IDisposable
     /// </summary>
     private void FlushSessionTrafficToRecord(Guid id, TorrentRecord record, TorrentManager manager)
     {
-        long sessionReceived = manager.Monitor.DataBytesReceived;
-        long sessionSent = manager.Monitor.DataBytesSent;
+        lock (_trafficLock)
+        {
+            long sessionReceived = manager.Monitor.DataBytesReceived;
+            long sessionSent = manager.Monitor.DataBytesSent;
 
-        (long baseReceived, long baseSent) = _flushedSessionTraffic.GetValueOrDefault(id, (0, 0));
+            (long baseReceived, long baseSent) = _flushedSessionTraffic.GetValueOrDefault(id, (0, 0));
 
-        // Same reset rule as ReadCumulativeTraffic; the two methods must compute the delta
-        // identically or the live figure and the persisted figure will drift apart.
-        long deltaReceived = sessionReceived >= baseReceived ? sessionReceived - baseReceived : sessionReceived;
-        long deltaSent = sessionSent >= baseSent ? sessionSent - baseSent : sessionSent;
+            // Same reset rule as ReadCumulativeTraffic; the two methods must compute the delta
+            // identically or the live figure and the persisted figure will drift apart.
+            long deltaReceived = sessionReceived >= baseReceived ? sessionReceived - baseReceived : sessionReceived;
+            long deltaSent = sessionSent >= baseSent ? sessionSent - baseSent : sessionSent;
 
-        record.DownloadedBytesBase += deltaReceived;
-        record.UploadedBytesBase += deltaSent;
+            record.DownloadedBytesBase += deltaReceived;
+            record.UploadedBytesBase += deltaSent;
 
-        // Ghi nhận mốc khởi động mới cho phiên làm việc tiếp theo
-        _flushedSessionTraffic[id] = (sessionReceived, sessionSent);
+            // Ghi nhận mốc khởi động mới cho phiên làm việc tiếp theo
+            _flushedSessionTraffic[id] = (sessionReceived, sessionSent);
+        }
     }
 
     public TorrentRecord? GetRecord(Guid torrentId) => _records.TryGetValue(torrentId, out TorrentRecord? rec) ? rec : null;
