@@ -201,8 +201,13 @@ public class DomainServiceTests
     }
 
     [Fact]
-    public void JobFactory_TakesNullCustomHeaders() => Assert.Empty(DownloadJobFactory.CreateFromUrl("https://f.example/a.zip", null, Path.GetTempPath(),
-        DownloadCategory.General, 0, false, null, null, null, 1, null, null, null, null, "SHA-256", false, true, Alloc).CustomHeaders);
+    public void JobFactory_TakesNullCustomHeadersAndQueue()
+    {
+        var job = DownloadJobFactory.CreateFromUrl("https://f.example/a.zip", null, Path.GetTempPath(),
+            DownloadCategory.General, 0, false, null, null, null, 1, null, null, null, null, "SHA-256", false, true, Alloc);
+        Assert.Empty(job.CustomHeaders);
+        Assert.Equal("main", job.QueueId);
+    }
 
     [Fact]
     public void HtmlAnalyzer_ExtractsPageMediaAndSkipsAds()

@@ -115,7 +115,7 @@ public static class DownloadJobFactory
             Status = startImmediately ? DownloadStatus.Queued : DownloadStatus.Paused,
             MaxConnections = Math.Clamp(maxConnections, 1, 32),
             CustomHeaders = new Dictionary<string, string>(customHeaders ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase),
-            QueueId = queueId,
+            QueueId = queueId ?? "main",
             ExpectedChecksum = string.IsNullOrWhiteSpace(expectedChecksum) ? null : expectedChecksum.Trim(),
             ChecksumAlgorithm = string.IsNullOrWhiteSpace(checksumAlgorithm) ? "SHA-256" : checksumAlgorithm,
             IsHlsStream = isHlsResolved,
