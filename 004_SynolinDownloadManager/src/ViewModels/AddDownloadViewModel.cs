@@ -385,6 +385,9 @@ public partial class AddDownloadViewModel : ObservableObject
 
     partial void OnUrlInputChanged(string value)
     {
+        // A probe still running for the earlier input is cancelled, so its result cannot refill
+        // the values cleared below.
+        _probeCts?.Cancel();
         OnPropertyChanged(nameof(IsBatchMode));
         OnPropertyChanged(nameof(ExpandedUrlCount));
         OnPropertyChanged(nameof(CanConfirm));
