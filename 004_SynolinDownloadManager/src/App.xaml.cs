@@ -101,7 +101,9 @@ public partial class App : Application
             // Blocks for at most the 2-second timeout, and failures are ignored.
             using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
             using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
-            client.PostAsync($"http://127.0.0.1:45789/api/v1/{endpoint}", content)
+            // The running instance listens on the port saved in its settings.
+            var port = Task.Run(() => new Core.Infrastructure.Persistence.JobStateRepository().LoadAsync()).GetAwaiter().GetResult().Settings.BrowserBridgePort;
+            client.PostAsync($"http://127.0.0.1:{port}/api/v1/{endpoint}", content)
                 .GetAwaiter().GetResult();
         }
         catch
