@@ -944,9 +944,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.BeginInvoke(() =>
         {
-            // Magnet links go straight to the torrent workspace under the default save directory
-            // and skip all job matching.
-            if (request.Url.StartsWith("magnet:?xt=urn:", StringComparison.OrdinalIgnoreCase))
+            // Magnet links, and torrent files that a second launch forwards, go straight to the
+            // torrent workspace under the default save directory and skip all job matching.
+            if (request.Url.StartsWith("magnet:?xt=urn:", StringComparison.OrdinalIgnoreCase)
+                || (request.Url.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && File.Exists(request.Url)))
             {
                 SelectedRibbonTab = "Torrent";
                 StatusMessage = "Đã nhận liên kết Magnet vào mục Torrent.";
