@@ -1,9 +1,9 @@
 /*
  * Keeps one running process per session with a named mutex: a later launch wakes the running one
  * over loopback HTTP, hands it any magnet link or torrent file and exits, while the first launch
- * builds the main window. Arguments choose a
- * hidden tray start, post-update or extension-setup mode, and a magnet link or existing torrent
- * file for a quick download. The mutex is held until OnExit releases it.
+ * builds the main window. Arguments choose a hidden tray start, post-update or extension-setup
+ * mode, and a magnet link or existing torrent file for a quick download. The mutex is held until
+ * OnExit releases it.
  */
 using System.IO;
 using System.Windows;
