@@ -192,8 +192,7 @@ public partial class ThemedMessageBox : Window
         bool defaultNegative = false)
     {
         // Show is modal, so the dialog has already closed by the time the task is created.
-        var task = Show(owner, title, message, buttons, icon, glyphOverride, btn1Text, btn2Text, btn3Text, defaultNegative);
-        return Task.FromResult(task);
+        return Task.FromResult(Show(owner, title, message, buttons, icon, glyphOverride, btn1Text, btn2Text, btn3Text, defaultNegative));
     }
 
     /// <summary>
