@@ -275,7 +275,7 @@ public static partial class ThemeService
         target["Primary"]             = Solid(accentColor);
         target["OnPrimary"]           = Solid(onAccentColor);
         target["Primary.Color"]       = accentColor;            // bare-hue access shape
-        target["PrimaryHover"]        = Solid(Mix(accentColor, ink, dark ? 0.12 : 0.12));
+        target["PrimaryHover"]        = Solid(Mix(accentColor, ink, 0.12));
         target["PrimaryPressed"]      = Solid(Mix(accentColor, ink, 0.24));          // pressed = hover-mix deepened ~one step
         target["Accent2"]             = Solid(Mix(accentColor, cyan, 0.3));
         target["Accent2.Color"]       = Mix(accentColor, cyan, 0.3);
