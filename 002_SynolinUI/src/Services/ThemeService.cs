@@ -150,14 +150,14 @@ public static partial class ThemeService
         bool dark = IsDark;
         // Alpha examples: 0.09 gives 23/255 in light mode and 0.16 gives 41/255 in dark mode.
         // Outline uses 61/255 (light) and 97/255 (dark).
-        double a = dark ? 0.16 : 0.09;   // *Soft
-        double o = dark ? 0.38 : 0.24;   // *Outline
+        double softAlpha = dark ? 0.16 : 0.09;   // *Soft
+        double outlineAlpha = dark ? 0.38 : 0.24;   // *Outline
         foreach (var role in new[] { "Primary", "Success", "Warning", "Danger", "Info" })
         {
             // Missing roles tint from mid grey instead of throwing.
             var c = ResolveColor(role, Color.FromRgb(0x80, 0x80, 0x80));
-            res[role + "Soft"]    = Tint(c, a);
-            res[role + "Outline"] = Tint(c, o);
+            res[role + "Soft"]    = Tint(c, softAlpha);
+            res[role + "Outline"] = Tint(c, outlineAlpha);
             // The bare .Color is the same hue the brush is built from — giving both access shapes one color.
             if (role != "Primary") res[role + ".Color"] = c;
         }
