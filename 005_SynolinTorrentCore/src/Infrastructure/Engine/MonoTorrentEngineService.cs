@@ -665,9 +665,7 @@ public sealed class MonoTorrentEngineService : IDisposable
                 record.SeedingStartedAtUtc ??= now;
             }
 
-            (long realReceived, long realSent) = ReadCumulativeTraffic(record.Id, record, manager);
-            long downloadedBytes = realReceived;
-            long uploadedBytes = realSent;
+            (long downloadedBytes, long uploadedBytes) = ReadCumulativeTraffic(record.Id, record, manager);
 
             if (manager.Torrent != null && manager.Complete)
             {
