@@ -118,7 +118,7 @@ namespace MonoTorrent.Connections.Peer
 
         public ReusableTask ConnectAsync() => new(_socket.ConnectAsync(Uri.Host, Uri.Port));
         public ReusableTask<int> ReceiveAsync(Memory<byte> buffer) => new(_socket.ReceiveAsync(buffer).AsTask());
-        public ReusableTask<int> SendAsync(Memory<byte> buffer) => new(_socket.SendAsync((ReadOnlyMemory<byte>)buffer).AsTask());
+        public ReusableTask<int> SendAsync(Memory<byte> buffer) => new(_socket.SendAsync(buffer).AsTask());
 
         public void Dispose()
         {

@@ -85,7 +85,7 @@ public sealed class Torrent
         {
             torrent.IsMultiFile = true;
             long offset = 0;
-            foreach (Dictionary<string, object> f in ((List<object>)list).Cast<Dictionary<string, object>>())
+            foreach (Dictionary<string, object> f in (List<object>)list)
             {
                 long length = (long)f["length"];
                 string relative = Path.Combine(((List<object>)f["path"]).Select(Text).ToArray());
@@ -101,7 +101,7 @@ public sealed class Torrent
 
         if (root.TryGetValue("announce-list", out object? tiers))
         {
-            foreach (List<object> tier in ((List<object>)tiers).Cast<List<object>>())
+            foreach (List<object> tier in (List<object>)tiers)
                 torrent.AnnounceUrls.Add(tier.Select(Text).ToList());
         }
         else if (root.TryGetValue("announce", out object? announce))
