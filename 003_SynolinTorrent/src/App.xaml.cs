@@ -102,7 +102,7 @@ public partial class App : Application
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
             using var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
             // The port is fixed here and has to match the port the running instance listens on.
-            _ = client.PostAsync($"http://127.0.0.1:{45795}/api/v1/{endpoint}", content).GetAwaiter().GetResult();
+            _ = client.PostAsync($"http://127.0.0.1:{TorrentAppSettings.DefaultIpcPort}/api/v1/{endpoint}", content).GetAwaiter().GetResult();
         }
         catch
         {
