@@ -101,9 +101,7 @@ public partial class MainWindow : Window
             _clipboard.SuppressNext(input);
         }
 
-        var addViewModel = new AddTorrentViewModel(_viewModel.Engine, _dialogs, input)
-        {
-        };
+        var addViewModel = new AddTorrentViewModel(_viewModel.Engine, _dialogs, input);
         var dialog = new AddTorrentDialog(addViewModel)
         {
             Owner = IsVisible ? this : null
@@ -114,9 +112,7 @@ public partial class MainWindow : Window
 
     private void OpenCreateTorrentDialog()
     {
-        var createViewModel = new CreateTorrentViewModel(_viewModel.Creator, _viewModel.Engine, _dialogs)
-        {
-        };
+        var createViewModel = new CreateTorrentViewModel(_viewModel.Creator, _viewModel.Engine, _dialogs);
         var dialog = new CreateTorrentDialog(createViewModel)
         {
             Owner = this
