@@ -37,10 +37,10 @@ public sealed class AppUpdateOrchestrator
         var hasPending = !string.IsNullOrWhiteSpace(settings.PendingUpdateChangelog);
         // True when the stored notified version is older than the running one, which means the app
         // was updated since the last notice.
-        var hasHigherLast = !string.IsNullOrWhiteSpace(settings.LastNotifiedAppVersion)
-                            && AppUpdateEvaluator.IsNewerVersion(settings.LastNotifiedAppVersion, viewModel.AppVersion);
+        var updatedSinceLastNotice = !string.IsNullOrWhiteSpace(settings.LastNotifiedAppVersion)
+                                     && AppUpdateEvaluator.IsNewerVersion(settings.LastNotifiedAppVersion, viewModel.AppVersion);
 
-        if (!startedAfterUpdate && !hasPending && !hasHigherLast)
+        if (!startedAfterUpdate && !hasPending && !updatedSinceLastNotice)
         {
             // First run with nothing recorded: store the current version silently so a later
             // upgrade can be detected by comparison.
