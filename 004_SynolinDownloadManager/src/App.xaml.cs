@@ -29,7 +29,7 @@ public partial class App : Application
         var quickDownloadUrl = e.Args.FirstOrDefault(a => a.StartsWith("magnet:?xt=urn:", StringComparison.OrdinalIgnoreCase)
             || (a.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && File.Exists(a)));
 
-        var hasExistingInstance = false;
+        var isFirstInstance = false;
         // Post-update relaunch retries the mutex acquire briefly so the new version
         // can boot the UI; normal launches make a single attempt.
         var acquireAttempts = isPostUpdateLaunch ? 20 : 1;
@@ -39,8 +39,8 @@ public partial class App : Application
         for (var attempt = 0; attempt < acquireAttempts; attempt++)
         {
             _instanceMutex?.Dispose();
-            _instanceMutex = new Mutex(initiallyOwned: true, SingleInstanceMutexName, out hasExistingInstance);
-            if (hasExistingInstance || attempt == acquireAttempts - 1)
+            _instanceMutex = new Mutex(initiallyOwned: true, SingleInstanceMutexName, out isFirstInstance);
+            if (isFirstInstance || attempt == acquireAttempts - 1)
             {
                 break;
             }
@@ -49,7 +49,7 @@ public partial class App : Application
 
         // Another process holds the name. Extension setup or a visible launch wakes it, while a
         // tray launch just exits. A magnet link or torrent file is posted to its download route.
-        if (!hasExistingInstance)
+        if (!isFirstInstance)
         {
             if (isExtensionSetupLaunch)
             {
