@@ -150,7 +150,7 @@ public partial class DownloadJobViewModel : ObservableObject
 
             // Without a running WPF application there is no dispatcher, and the property is set on
             // the current thread.
-            var dispatcher = (Application.Current as DispatcherObject)?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher != null && !dispatcher.CheckAccess())
                 await dispatcher.InvokeAsync(() => ThumbnailSource = img);
             else
