@@ -317,7 +317,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         long totalSize = 0;
         long downloaded = 0;
         int checkedCount = 0;
-        int @unchecked = 0;
+        int uncheckedCount = 0;
         bool hasIndeterminate = false;
         int? commonPriority = null;
         var samePriority = true;
@@ -344,7 +344,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
             }
             else
             {
-                @unchecked++;
+                uncheckedCount++;
             }
 
             var priorityIdx = child.SelectedPriorityIndex;
@@ -374,7 +374,7 @@ public sealed partial class TorrentFileTreeNodeViewModel : ObservableObject
         // checked give true, and any indeterminate child gives null.
         bool? checkedState = hasIndeterminate
             ? null
-            : checkedCount > 0 && @unchecked > 0
+            : checkedCount > 0 && uncheckedCount > 0
                 ? null
                 : checkedCount > 0;
 
