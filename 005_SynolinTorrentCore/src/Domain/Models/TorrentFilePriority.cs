@@ -2,7 +2,7 @@ namespace Synolin.Torrent.Core.Domain.Models;
 
 /// <summary>
 /// Per-file download priority (IDM-style: 5 levels, no "Mixed").
-/// Maps to MonoTorrent's TorrentFilePriority when applied to the engine.
+/// Maps to MonoTorrent's Priority when applied to the engine.
 /// </summary>
 public enum TorrentFilePriority
 {

@@ -12,7 +12,7 @@ public enum TorrentItemStatus
     Downloading,       // actively pulling pieces
     Seeding,           // download complete, sharing back
     Paused,            // user paused
-    Stopped,           // stop_seed_at_ratio hit or user explicit stop
+    Stopped,           // StopAtRatio hit or user explicit stop
     Completed,         // file moved to final destination
     Error,             // see ErrorMessage
     ForcedPaused

@@ -4,7 +4,7 @@ namespace Synolin.Torrent.Core.Domain.Models;
 /// Immutable point-in-time view of a torrent's runtime state + detail data.
 /// Engine pushes new snapshots into the projector; UI binds against them.
 ///
-/// MVP scope: IDM Standard-level details only — files, trackers, peers.
+/// IDM Standard-level details only — files, trackers, peers.
 /// </summary>
 public sealed record TorrentLiveSnapshot(
     Guid Id,
