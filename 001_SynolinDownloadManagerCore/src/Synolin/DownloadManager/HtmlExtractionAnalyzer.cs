@@ -48,7 +48,7 @@ public partial class HtmlExtractionAnalyzer
         var title = MetaValue(html, OpenGraphTitleRegex()) ?? pageUri.Host;
         var thumbnail = MetaValue(html, OpenGraphImageRegex()) ?? MetaValue(html, OpenGraphImageContentFirstRegex()) ?? MetaValue(html, TwitterImageRegex());
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var matches = TapeRegexes.ExplicitKeyValueMedia().Matches(html).Concat(TapeRegexes.HtmlTagMedia().Matches(html));
+        var matches = PageMediaUrlRegexes.ExplicitKeyValueMedia().Matches(html).Concat(PageMediaUrlRegexes.HtmlTagMedia().Matches(html));
         foreach (var match in matches)
         {
             var raw = WebUtility.HtmlDecode(match.Groups["url"].Value).Replace("\\/", "/");
