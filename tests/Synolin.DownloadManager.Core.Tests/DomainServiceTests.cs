@@ -9,8 +9,6 @@ namespace Synolin.DownloadManager.Core.Tests;
 
 public class DomainServiceTests
 {
-    private static string Alloc(string dir, string name) => Path.Combine(dir, name);
-
     [Fact]
     public void SegmentPlanner_SplitsBySizeAndConnections()
     {
@@ -191,12 +189,12 @@ public class DomainServiceTests
     {
         var dir = Path.GetTempPath();
         var hls = DownloadJobFactory.CreateFromUrl("https://cdn.example/live/index.m3u8?t=1", null, dir, DownloadCategory.Video, -5, true, null, null, null, 99, "main",
-            new Dictionary<string, string>(), " ", null, "", false, true, Alloc);
+            new Dictionary<string, string>(), " ", null, "", false, true, Path.Combine);
         Assert.Equal(("index.ts", 32, 0L, true, DownloadStatus.Queued), (hls.FileName, hls.MaxConnections, hls.TotalBytes, hls.IsHlsStream, hls.Status));
         Assert.Null(hls.PageReferer);
-        var audio = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "Song", StreamUrl = "https://a.example/s", Extension = "webm", HasVideo = false }, dir, 0, Alloc);
+        var audio = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "Song", StreamUrl = "https://a.example/s", Extension = "webm", HasVideo = false }, dir, 0, Path.Combine);
         Assert.Equal(("Song.webm", DownloadCategory.Music, 1), (audio.FileName, audio.Category, audio.MaxConnections));
-        var video = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "v", StreamUrl = "https://youtu.be/abc" }, dir, 4, Alloc);
+        var video = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "v", StreamUrl = "https://youtu.be/abc" }, dir, 4, Path.Combine);
         Assert.Equal("https://i.ytimg.com/vi/abc/hqdefault.jpg", video.ThumbnailUrl);
     }
 
@@ -204,7 +202,7 @@ public class DomainServiceTests
     public void JobFactory_TakesNullCustomHeadersAndQueue()
     {
         var job = DownloadJobFactory.CreateFromUrl("https://f.example/a.zip", null, Path.GetTempPath(),
-            DownloadCategory.General, 0, false, null, null, null, 1, null, null, null, null, "SHA-256", false, true, Alloc);
+            DownloadCategory.General, 0, false, null, null, null, 1, null, null, null, null, "SHA-256", false, true, Path.Combine);
         Assert.Empty(job.CustomHeaders);
         Assert.Equal("main", job.QueueId);
     }

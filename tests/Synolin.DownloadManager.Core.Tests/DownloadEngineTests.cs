@@ -234,14 +234,14 @@ public sealed class DownloadEngineTests : IDisposable
         var candidate = Assert.Single(await ytDlp.ExtractMediaStreamsAsync(_server.Base + "clip.mp4", null, null));
         Assert.True(candidate.IsYtDlpManaged);
 
-        var job = DownloadJobFactory.CreateFromMediaCandidate(candidate, _dir, 4, (d, f) => Path.Combine(d, f));
+        var job = DownloadJobFactory.CreateFromMediaCandidate(candidate, _dir, 4, Path.Combine);
         var snaps = new List<DownloadJobSnapshot>();
         await ytDlp.DownloadWithYtDlpAsync(job, new SyncProgress(snaps));
         Assert.Equal(_server.Data[..300_000], File.ReadAllBytes(job.TargetFilePath));
         Assert.Equal((DownloadStatus.Completed, 300_000L), (snaps[^1].Status, snaps[^1].DownloadedBytes));
 
         _server.NotFound = true;
-        job = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "gone", StreamUrl = _server.Url, IsYtDlpManaged = true }, _dir, 4, (d, f) => Path.Combine(d, f));
+        job = DownloadJobFactory.CreateFromMediaCandidate(new MediaStreamCandidate { Title = "gone", StreamUrl = _server.Url, IsYtDlpManaged = true }, _dir, 4, Path.Combine);
         await Assert.ThrowsAsync<InvalidOperationException>(() => ytDlp.DownloadWithYtDlpAsync(job, null));
         Assert.Equal(DownloadStatus.Failed, job.Status);
         Assert.Contains("404", job.ErrorMessage);

@@ -22,12 +22,10 @@ internal static class HttpClientFactoryHelper
             MaxConnectionsPerServer = 64
         };
 
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = timeout ?? TimeSpan.FromMinutes(10)
         };
-
-        return client;
     }
 
     public static HttpClient CreateTextClient(TimeSpan? timeout = null)
@@ -42,12 +40,10 @@ internal static class HttpClientFactoryHelper
             ConnectTimeout = TimeSpan.FromSeconds(20)
         };
 
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = timeout ?? TimeSpan.FromSeconds(30)
         };
-
-        return client;
     }
 
     public static void ApplyCustomHeaders(HttpRequestMessage request, IDictionary<string, string>? customHeaders, string? referer = null)
