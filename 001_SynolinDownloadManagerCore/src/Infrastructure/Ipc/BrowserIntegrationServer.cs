@@ -43,7 +43,7 @@ public sealed class BrowserPageVideoRequest
 /// </summary>
 public sealed class BrowserIntegrationServer : IDisposable
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly List<MediaStreamCandidate> _streams = new();
     private TcpListener? _listener;
     private CancellationTokenSource? _cts;
@@ -138,9 +138,9 @@ public sealed class BrowserIntegrationServer : IDisposable
         }
 
         var body = new byte[contentLength];
-        var have = Math.Min(length - headerEnd - 4, contentLength);
-        Array.Copy(buffer, headerEnd + 4, body, 0, have);
-        await stream.ReadExactlyAsync(body.AsMemory(have), token).ConfigureAwait(false);
+        var bodyBytesRead = Math.Min(length - headerEnd - 4, contentLength);
+        Array.Copy(buffer, headerEnd + 4, body, 0, bodyBytesRead);
+        await stream.ReadExactlyAsync(body.AsMemory(bodyBytesRead), token).ConfigureAwait(false);
         var path = requestLine[1].Split('?')[0].TrimEnd('/');
         try
         {
@@ -194,7 +194,7 @@ public sealed class BrowserIntegrationServer : IDisposable
     /// <summary>Deserializes the body; a null body or a blank required URL counts as malformed JSON.</summary>
     private static T Parse<T>(string body, Func<T, string> requiredUrl) where T : class
     {
-        var value = JsonSerializer.Deserialize<T>(body, Json);
+        var value = JsonSerializer.Deserialize<T>(body, JsonOptions);
         return value != null && !string.IsNullOrWhiteSpace(requiredUrl(value)) ? value : throw new JsonException("missing url");
     }
 
