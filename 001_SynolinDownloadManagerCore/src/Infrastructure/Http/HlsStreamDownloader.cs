@@ -105,7 +105,6 @@ public sealed class HlsStreamDownloader : IDisposable
                 await File.WriteAllBytesAsync(Path.Combine(tempFolder, "init.mp4"), initBytes, cancellationToken).ConfigureAwait(false);
             }
 
-            // Background Reporter Task
             using var reporterCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // Progress is sampled every 250 ms rather than on each part. The linked token stops it
             // when the workers finish or the caller cancels.
@@ -280,7 +279,8 @@ public sealed class HlsStreamDownloader : IDisposable
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         HttpClientFactoryHelper.ApplyCustomHeaders(request, headers, referer);
-        // This has no effect because ApplyCustomHeaders then sets Accept-Encoding to identity.
+        // Drops the identity encoding that ApplyCustomHeaders asked for, so the text client may
+        // get the playlist compressed and decode it.
         request.Headers.AcceptEncoding.Clear();
         using var response = await _textClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
@@ -331,20 +331,20 @@ public sealed class HlsStreamDownloader : IDisposable
         if (progress is null) return;
 
         List<DownloadSegment> segmentsSnapshot;
-        long computedProgress;
+        long chunksDone;
         lock (segmentLock)
         {
             segmentsSnapshot = job.Segments.Select(s => s.Clone()).ToList();
             // The total is extrapolated from bytes per segment. For example, 5 MB written with
-            // computedProgress 10 and 100 chunks gives an estimate of 50 MB. It is never less than
-            // the bytes already downloaded.
-            computedProgress = job.Segments.Sum(s => s.DownloadedBytes);
+            // 10 of 100 chunks done gives an estimate of 50 MB. It is never less than the bytes
+            // already downloaded.
+            chunksDone = job.Segments.Sum(s => s.DownloadedBytes);
             job.DownloadedBytes = bytesDownloaded;
             
             // Estimate total size if still downloading
-            if (job.Status != DownloadStatus.Completed && totalChunks > 0 && computedProgress > 0)
+            if (job.Status != DownloadStatus.Completed && totalChunks > 0 && chunksDone > 0)
             {
-                job.TotalBytes = Math.Max(bytesDownloaded, (long)(bytesDownloaded * (totalChunks / (double)computedProgress)));
+                job.TotalBytes = Math.Max(bytesDownloaded, (long)(bytesDownloaded * (totalChunks / (double)chunksDone)));
             }
         }
 
@@ -353,9 +353,9 @@ public sealed class HlsStreamDownloader : IDisposable
         // progress is null, because the method returns early.
         if (logs.TryDequeue(out var firstLog))
         {
-            var sb = new List<string> { firstLog };
-            while (logs.TryDequeue(out var nextLog)) sb.Add(nextLog);
-            latestLogBuffer = string.Join(Environment.NewLine, sb);
+            var lines = new List<string> { firstLog };
+            while (logs.TryDequeue(out var nextLog)) lines.Add(nextLog);
+            latestLogBuffer = string.Join(Environment.NewLine, lines);
         }
 
         var speedBps = job.Status == DownloadStatus.Downloading ? speedCalc.GetCurrentBytesPerSecond() : 0;
